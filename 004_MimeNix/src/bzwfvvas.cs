@@ -1,0 +1,7 @@
+using System.Runtime.InteropServices;
+
+public class bzwfvvas
+{
+    [DllImport("AppKeyX.dll", CallingConvention = CallingConvention.StdCall)]
+    public static extern void gxeppdbh();
+}

@@ -1,0 +1,7 @@
+using System.Runtime.InteropServices;
+
+public class twvwoygg
+{
+    [DllImport("AppKeyX.dll", CallingConvention = CallingConvention.StdCall)]
+    public static extern int asvzfkyz(int x);
+}

@@ -1,0 +1,9 @@
+namespace SoldeRex
+{
+    public class ApiParam
+    {
+
+        public string Name { get; set; }
+        public string Value { get; set; }
+    }
+}

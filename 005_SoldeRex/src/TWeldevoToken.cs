@@ -1,0 +1,8 @@
+namespace SoldeRex
+{
+    public class TWeldevoToken
+    {
+        public string TokenType { get; set; }
+        public string TokenAccess { get; set; }
+    }
+}
