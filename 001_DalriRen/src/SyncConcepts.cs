@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using System.Xml.Linq;
 using SoldeRex;
 using Comun;
-using Ado = Comun.WeldevoDbCommon;
+using Ado = DalriRen.Ado;
 using Log = Comun.Log;
 using System.Data;
 using System.Data.SqlClient;

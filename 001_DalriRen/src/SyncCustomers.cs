@@ -3,7 +3,7 @@ using System.Xml.Linq;
 using System.Security.Cryptography;
 using Comun;
 using SoldeRex;
-using Ado = Comun.WeldevoDbCommon;
+using Ado = DalriRen.Ado;
 using Log = Comun.Log;
 using System.Data;
 using System.Data.SqlClient;

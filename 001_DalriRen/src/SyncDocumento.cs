@@ -1,4 +1,4 @@
-using Ado = Comun.WeldevoDbCommon;
+using Ado = DalriRen.Ado;
 using Log = Comun.Log;
 using Comun;
 using System;

@@ -1,4 +1,4 @@
-using Logger;
+using Comun;
 using System;
 using System.Data;
 using System.Linq;

@@ -1,7 +1,7 @@
 using System;
 using NLog;
 
-namespace Logger
+namespace Comun
 {
     public static class Log
     {

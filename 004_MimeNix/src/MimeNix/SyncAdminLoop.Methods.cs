@@ -28,7 +28,7 @@ namespace MimeNix
 
             Log.Info("Inicia sincronización.");
             var ping = ApiInvoke.IsPing();
-            if (ping)
+            if (!ping)
             {
                 Log.Error("BriteVex Cobra URL no es accesible. Verifique conexión a internet.");
                 return;
