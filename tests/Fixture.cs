@@ -10,10 +10,13 @@ namespace CobraSync.Tests
     /// </summary>
     public static class Fixture
     {
-        static Fixture()
+        public static readonly string Bin = Path.GetDirectoryName(typeof(Fixture).Assembly.Location);
+        public static readonly string SettingsFile = Const.WeldevoSyncEmpresasPath;
+
+        public static void WriteSettings(string aMinutos)
         {
-            // Con MONO_IOMAP=all la ruta C:\ProgramData\CobraSync queda como carpetas dentro de la carpeta de trabajo.
-            Directory.CreateDirectory(Path.GetDirectoryName(Const.WeldevoSyncEmpresasPath.Replace('\\', '/')));
+            File.WriteAllText(SettingsFile, "<CobraSync><AppSettings><SqlServer servidor=\"127.0.0.1\" usuario=\"sa\" password=\"\" />"
+                + "<Comercial usuario=\"SUPERVISOR\" password=\"\" /><SincronizarCadaMinutos>" + aMinutos + "</SincronizarCadaMinutos></AppSettings><Empresas /></CobraSync>");
         }
 
         public static void ForgetSettings()
