@@ -3,6 +3,24 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build CobraSync.sln -nologo -v q
+# Stand-ins: the SDK (both spellings of its name) and the Windows console calls, mapped for Mono in ~/.mono/config.
+gcc -shared -fPIC -O2 -o bin/MGWSERVICIOS.DLL stubs/sdk/sdk.c -lsqlite3
+ln -sfn MGWSERVICIOS.DLL bin/MGWSERVICIOS.dll
+gcc -shared -fPIC -O2 -o bin/user32.dll stubs/console/console.c
+ln -sfn user32.dll bin/libwinconsole.so
+mkdir -p ~/.mono bin/sdk
+if ! grep -q libwinconsole ~/.mono/config 2>/dev/null; then
+  cat > ~/.mono/config <<'MAP'
+<configuration>
+  <dllmap dll="i:kernel32.dll">
+    <dllentry dll="libwinconsole.so" name="AttachConsole" target="AttachConsole"/>
+    <dllentry dll="libwinconsole.so" name="AllocConsole" target="AllocConsole"/>
+    <dllentry dll="libwinconsole.so" name="GetConsoleWindow" target="GetConsoleWindow"/>
+  </dllmap>
+</configuration>
+MAP
+fi
+python3 stubs/sdk/setup_registry.py bin/sdk
 # ApiInvoke reads the config of <folder> + "\CobraComSync.exe": under Linux that names a file beside bin/, so it is linked.
 ln -sfn bin/CobraComSync.exe 'bin\CobraComSync.exe'
 ln -sfn bin/CobraComSync.exe.config 'bin\CobraComSync.exe.config'

@@ -74,6 +74,7 @@ def translate(sql):
                 dbs.append(name)
                 return '"%s".' % name
             part = DB_REF.sub(db, part)
+            part = re.sub(r"\bISNULL\s*\(", "IFNULL(", part, flags=re.I)
             part = re.sub(r"(?<![\w.@\"])(\d+(?:\.\d+)?)(?=[A-Za-z_])", r"\1 ", part)  # '=3ORDER BY' as SQL Server reads it
         out.append(part)
     return "".join(out), dbs
@@ -85,7 +86,6 @@ class Session:
         self.db = sqlite3.connect(":memory:", timeout=30, isolation_level=None, check_same_thread=False)
         self.db.create_function("FORMAT", 2, t_format)
         self.db.create_function("CONCAT", -1, t_concat)
-        self.db.create_function("ISNULL", 2, lambda a, b: b if a is None else a)
         self.db.create_function("LEN", 1, t_len)
         self.attached = set()
 
