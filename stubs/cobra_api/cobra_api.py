@@ -153,9 +153,9 @@ class Handler(BaseHTTPRequestHandler):
     def upload(self, folder, path, sent):
         name = path.rsplit("/", 1)[1]
         target = os.path.join(folder, "received", name + ".xml")
-        tree = load(target, sent.tag)
+        tree = load(target, "Cfdis" if name == "cfdi" else sent.tag)
         root = tree.getroot()
-        for item in list(sent):
+        for item in [] if name == "cfdi" else list(sent):
             key = item.findtext("DocumentoId") if name == "documents" else None
             if key is not None:
                 for old in root.findall(item.tag):

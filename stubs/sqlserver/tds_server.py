@@ -102,14 +102,19 @@ class Session:
             path = os.path.join(self.data, name + ".db")
             if not os.path.exists(path):
                 raise sqlite3.OperationalError("Database '%s' does not exist. Make sure that the name is entered correctly." % name)
-            if len(self.attached) >= 9:
-                for other in self.attached - {"master"}:
-                    self.db.execute('DETACH DATABASE "%s"' % other)
-                self.attached &= {"master"}
             self.db.execute('ATTACH DATABASE ? AS "%s"' % name, (path,))
         self.attached.add(key)
 
     def run(self, sql, params):
+        try:
+            return self.run_attached(sql, params)
+        finally:
+            # A database file may be replaced between two requests of a pooled connection: attach anew each time.
+            for name in self.attached - {"master"}:
+                self.db.execute('DETACH DATABASE "%s"' % name)
+            self.attached &= {"master"}
+
+    def run_attached(self, sql, params):
         text, dbs = translate(sql)
         for name in dbs:
             self.attach(name)
@@ -401,8 +406,9 @@ def new_company(a):
     admin.executescript(open(os.path.join(here, "admin.sql")).read())
     path = a.path or "C:\\Compac\\Empresas\\" + a.new_company
     target = os.path.join(a.data, a.new_company + ".db")
-    if os.path.exists(target):
-        os.remove(target)
+    for old in (target, target + "-wal", target + "-shm"):
+        if os.path.exists(old):
+            os.remove(old)
     db = sqlite3.connect(target)
     db.executescript(open(os.path.join(here, "company.sql")).read())
     db.execute("PRAGMA journal_mode=WAL")
