@@ -8,6 +8,9 @@ gcc -shared -fPIC -O2 -o bin/MGWSERVICIOS.DLL stubs/sdk/sdk.c -lsqlite3
 ln -sfn MGWSERVICIOS.DLL bin/MGWSERVICIOS.dll
 gcc -shared -fPIC -O2 -o bin/user32.dll stubs/console/console.c
 ln -sfn user32.dll bin/libwinconsole.so
+# Mono names another process after its executable: a copy of the runtime named CobraComSync runs the sync program
+# under the name its one-instance check looks for.
+cp "$(readlink -f "$(command -v mono)")" bin/CobraComSync
 mkdir -p ~/.mono bin/sdk
 if ! grep -q libwinconsole ~/.mono/config 2>/dev/null; then
   cat > ~/.mono/config <<'MAP'

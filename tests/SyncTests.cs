@@ -31,7 +31,7 @@ namespace CobraSync.Tests
 
         static Process StartSync(string aArgs)
         {
-            return Process.Start(new ProcessStartInfo("mono", "CobraComSync.exe " + aArgs)
+            return Process.Start(new ProcessStartInfo(Path.Combine(Fixture.Bin, "CobraComSync"), "CobraComSync.exe " + aArgs)
             { WorkingDirectory = Fixture.Bin, UseShellExecute = false, RedirectStandardOutput = true });
         }
 
@@ -109,10 +109,14 @@ namespace CobraSync.Tests
         {
             Settings(Company("adSUBE", "SUB010101AAA", "LIC-SUB"));
             Factura("adSUBE", 2, 50);
+            Sql("INSERT INTO [adSUBE].dbo.admDocumentos (CIDDOCUMENTO, CIDDOCUMENTODE, CIDCONCEPTODOCUMENTO, CFOLIO, CFECHA, CIDCLIENTEPROVEEDOR, "
+                + "CNATURALEZA, CTOTAL, CPENDIENTE) VALUES (3, 9, 9, 3, '2026-12-02 00:00:00', 1, 1, 70, 70)");
             ApiCompanies("SUB010101AAA", "LIC-SUB", "2");
             ApiFile("SUB010101AAA", "payments.xml", "<Pagos>" + Pago("P-1", 400, 1, 1, 400) + "</Pagos>");
             var lLog = Run();
             Assert.Contains("se sincronizaron [2] Documentos.", lLog);
+            Assert.Contains("se sincronizaron [1] Documentos abonos.", lLog);
+            Assert.Equal("70", Received("SUB010101AAA", "documents.xml").Root.Elements("DocumentoRow").Single(d => d.Element("DocumentoId").Value == "3").Element("DocumentoTotal").Value);
             Assert.Equal("9", Received("SUB010101AAA", "concepts.xml").Root.Element("Concepto").Element("ConceptoCodigo").Value);
             Assert.Contains(Received("SUB010101AAA", "customers.xml").Descendants(), e => e.Value == "C001");
             var lHash = Scalar("SELECT CTEXTOEXTRA3 FROM [adSUBE].dbo.admDocumentos WHERE CIDDOCUMENTO = 2");
@@ -124,7 +128,6 @@ namespace CobraSync.Tests
             lLog = Run();
             Assert.Contains("se marcaron [1] y no se marcaron [1]", lLog);
             Assert.Contains("se sincronizaron [2] Documentos.", lLog);
-            Assert.Contains("se sincronizaron [1] Documentos abonos.", lLog);
             Assert.Equal("77", Received("SUB010101AAA", "force_notified.xml").Root.Element("DocumentoRow").Element("DocumentoId").Value);
             var lAbonos = Received("SUB010101AAA", "documents.xml").Root.Elements("DocumentoRow").Single(d => d.Element("DocumentoId").Value == "1").Element("Abonos");
             Assert.Equal("400", lAbonos.Element("Abono").Element("AsociacionImporte").Value);
