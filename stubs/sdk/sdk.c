@@ -234,6 +234,7 @@ void fError(int n, char *msg, int len) { (void)n; snprintf(msg, len, "%s", err_m
 /* ---- stock and cost ---------------------------------------------------------------------------------------------- */
 static int stock(const char *prod, const char *alm, const char *y, const char *m, const char *d, const char *what, const char *tail, char *out) {
     char fecha[32], sql[1024];
+    if (!alm || !strcmp(alm, "(Ninguno)")) alm = "";  /* every warehouse */
     snprintf(fecha, sizeof fecha, "%04d-%02d-%02d 23:59:59", atoi(y), atoi(m), atoi(d));
     if (!qid("SELECT CIDPRODUCTO FROM admProductos WHERE RTRIM(CCODIGOPRODUCTO) = ?", prod, NULL, NULL))
         return fail(3, "No existe el producto [%s].", prod);
@@ -241,7 +242,7 @@ static int stock(const char *prod, const char *alm, const char *y, const char *m
              "LEFT JOIN admAlmacenes a ON a.CIDALMACEN = m.CIDALMACEN JOIN admDocumentos d ON d.CIDDOCUMENTO = m.CIDDOCUMENTO "
              "WHERE RTRIM(p.CCODIGOPRODUCTO) = ? AND (? = '' OR RTRIM(a.CCODIGOALMACEN) = ?) AND m.CFECHA <= ? AND d.CCANCELADO = 0 %s",
              what, tail);
-    q(sql, out, 64, prod, alm ? alm : "", alm ? alm : "", fecha);
+    q(sql, out, 64, prod, alm, alm, fecha);
     if (!out[0]) strcpy(out, "0");
     return 0;
 }
