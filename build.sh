@@ -33,6 +33,12 @@ mkdir -p "bin/C:/ProgramData/CobraSync"
 ln -sfn '../../../C:\ProgramData\CobraSync\CobraSyncEmpresas.xml' "bin/C:/ProgramData/CobraSync/CobraSyncEmpresas.xml"
 if [ "$1" = "test" ]; then
   cd bin
+  if [ -z "$DISPLAY" ]; then
+    Xvfb :97 -screen 0 1024x768x24 >/dev/null 2>&1 &
+    trap "kill $!" EXIT
+    export DISPLAY=:97
+    sleep 1
+  fi
   export MONO_EVENTLOG_TYPE=local:$PWD/eventlog
   mono xunit/xunit.console.exe CobraSync.Tests.dll -noshadow -parallel none
 fi

@@ -24,7 +24,7 @@ namespace CobraSync.Tests
 
         public StandIns()
         {
-            Sql = Start("stubs/sqlserver/tds_server.py", "--data", SqlData, "--port", SqlPort.ToString(), "--browser-port", "14340", "--password", SqlPassword);
+            Sql = Start("stubs/sqlserver/tds_server.py", "--data", SqlData, "--port", SqlPort.ToString(), "--password", SqlPassword);
             StartApi();
             WaitFor(SqlPort);
         }

@@ -7,7 +7,7 @@ loopback with its instance and port.
 
     python3 stubs/sqlserver/tds_server.py --data DIR [--port 1433] [--user sa] [--password PWD]
 """
-import argparse, datetime, glob, os, re, socket, socketserver, sqlite3, struct, threading
+import argparse, datetime, glob, os, re, socketserver, sqlite3, struct, threading
 
 COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])
 INSTANCE = "MSSQLSERVER"
@@ -396,7 +396,7 @@ class Browser(socketserver.BaseRequestHandler):
         data, sock = self.request
         if data[:1] in (b"\x02", b"\x03", b"\x04"):
             text = "ServerName;%s;InstanceName;%s;IsClustered;No;Version;15.0.2000.5;tcp;%d;;" % (
-                socket.gethostname().upper(), INSTANCE, SETTINGS.port)
+                "127.0.0.1", INSTANCE, SETTINGS.port)
             sock.sendto(b"\x05" + struct.pack("<H", len(text)) + text.encode("ascii"), self.client_address)
 
 
