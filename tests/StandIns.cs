@@ -24,6 +24,9 @@ namespace CobraSync.Tests
 
         public StandIns()
         {
+            // The tests start from empty stand-in data.
+            foreach (var lFile in Directory.GetFiles(SqlData, "*.db*")) File.Delete(lFile);
+            if (Directory.Exists(ApiData)) Directory.Delete(ApiData, true);
             Sql = Start("stubs/sqlserver/tds_server.py", "--data", SqlData, "--port", SqlPort.ToString(), "--password", SqlPassword);
             StartApi();
             WaitFor(SqlPort);

@@ -92,6 +92,7 @@ namespace CobraSync.Tests
                     new XElement("Comercial", new XAttribute("usuario", "SUPERVISOR"), new XAttribute("password", "")),
                     new XElement("SincronizarCadaMinutos", "5")),
                 new XElement("Empresas", aEmpresas))).Save(Fixture.SettingsFile);
+            Fixture.ForgetSettings();
         }
 
         /// <summary>Una ejecución de MainSync como la hace el programa; regresa lo que escribió el log.</summary>

@@ -45,7 +45,7 @@ namespace CobraSync.Tests
         public void Click(string aText)
         {
             Form.BeginInvoke((Action)(() => Buttons(Control<Control>("wizWeldevoSync")).First(b => b.Text == aText && b.Visible).PerformClick()));
-            Thread.Sleep(300);
+            Ui(() => 0);
         }
 
         public static Button[] Buttons(Control aParent)
@@ -65,22 +65,29 @@ namespace CobraSync.Tests
             return null;
         }
 
-        /// <summary>Closes the message box that is open and returns its text.</summary>
-        public string CloseMessage()
+        /// <summary>Answers the message box that is open and returns its text.</summary>
+        public string CloseMessage(DialogResult aAnswer = DialogResult.OK)
         {
             var lBox = Dialog(f => f.GetType().Name == "MessageBoxForm");
             if (lBox == null) return null;
             var lText = (string)lBox.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lBox);
-            Ui(() => { lBox.Close(); return 0; });
+            Ui(() => { lBox.DialogResult = aAnswer; lBox.Close(); return 0; });
             Thread.Sleep(200);
             return lText;
+        }
+
+        /// <summary>Clicks a button of the form or of an open dialog.</summary>
+        public void Press(Control aOwner, string aButton)
+        {
+            Form.BeginInvoke((Action)(() => ((Button)aOwner.GetType().GetField(aButton, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(aOwner)).PerformClick()));
+            Ui(() => 0);
         }
 
         public int Page { get { return Ui(() => Control<AdvancedWizardControl.Wizard.AdvancedWizard>("wizWeldevoSync").WizardPages.FindIndex(p => p.Visible)); } }
 
         public void Dispose()
         {
-            if (UiThread.IsAlive) Form.BeginInvoke((Action)(() => Form.Close()));
+            if (UiThread.IsAlive && Form.IsHandleCreated && !Form.IsDisposed) Form.BeginInvoke((Action)(() => Form.Close()));
             UiThread.Join(10000);
         }
     }
