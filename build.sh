@@ -34,10 +34,13 @@ ln -sfn '../../../C:\ProgramData\CobraSync\CobraSyncEmpresas.xml' "bin/C:/Progra
 if [ "$1" = "test" ]; then
   cd bin
   if [ -z "$DISPLAY" ]; then
-    Xvfb :97 -screen 0 1024x768x24 >/dev/null 2>&1 &
-    trap "kill $!" EXIT
     export DISPLAY=:97
-    sleep 1
+    if [ ! -e /tmp/.X11-unix/X97 ]; then
+      Xvfb :97 -screen 0 1024x768x24 >/dev/null 2>&1 &
+      XVFB=$!
+      trap 'kill $XVFB 2>/dev/null || true' EXIT
+      sleep 1
+    fi
   fi
   export MONO_EVENTLOG_TYPE=local:$PWD/eventlog
   mono xunit/xunit.console.exe CobraSync.Tests.dll -noshadow -parallel none
