@@ -138,6 +138,18 @@ namespace CobraSync.Tests
         }
 
         [Fact]
+        public void DocumentsBelowTheMinimumBalanceAreNotSent()
+        {
+            var lEmpresa = Company("adSUBE", "SUB010101AAA", "LIC-SUB");
+            lEmpresa.SetAttributeValue("saldoMinimoCobranza", "100");
+            Settings(lEmpresa);
+            Factura("adSUBE", 2, 50);
+            ApiCompanies("SUB010101AAA", "LIC-SUB", "2");
+            Assert.Contains("se sincronizaron [1] Documentos.", Run());
+            Assert.Equal("1", Received("SUB010101AAA", "documents.xml").Root.Elements("DocumentoRow").Single().Element("DocumentoId").Value);
+        }
+
+        [Fact]
         public void FirstLoadIsCommitted()
         {
             Settings(Company("adUNO", "UNO010101AAA", "LIC-UNO"));
