@@ -32,8 +32,6 @@ namespace CobraSync.Tests
             Directory.SetCurrentDirectory(Folder);
         }
 
-        static string Scalar(string aSql, params object[] aValues) { return Sql(aSql, aValues).Rows[0][0].ToString(); }
-
         static XDocument Xml(string aTable, params string[] aRows)
         {
             return XDocument.Parse("<Datos>" + string.Concat(aRows.Select(r => "<" + aTable + ">" + r + "</" + aTable + ">")) + "</Datos>");

@@ -31,6 +31,8 @@ namespace CobraSync.Tests
             }
         }
 
+        public static string Scalar(string aSql, params object[] aValues) { return Sql(aSql, aValues).Rows[0][0].ToString(); }
+
         /// <summary>Una empresa con los conceptos 4 (factura) y 9 (pago) como CFDI, de id igual a su código, el cliente C001 y la factura A1 de 1000.</summary>
         public static XElement Company(string aDb, string aRfc, string aLicence, string aCertPassword = "Csd#1")
         {

@@ -17,8 +17,6 @@ namespace CobraSync.Tests
         readonly StandIns Stands;
         public SyncTests(StandIns aStands) { Stands = aStands; }
 
-        static string Scalar(string aSql, params object[] aValues) { return Sql(aSql, aValues).Rows[0][0].ToString(); }
-
         /// <summary>Empresa adPAGOS con el pago P-1 de 400 aplicado a la factura A1.</summary>
         static void PaidCompany()
         {

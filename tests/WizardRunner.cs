@@ -36,7 +36,13 @@ namespace CobraSync.Tests
 
         public T Control<T>(string aName) where T : Control
         {
-            return (T)typeof(WeldevoWizardConfig).GetField(aName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+            return Field<T>(Form, aName);
+        }
+
+        /// <summary>A private field of a form or dialog.</summary>
+        public static T Field<T>(object aOwner, string aName)
+        {
+            return (T)aOwner.GetType().GetField(aName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(aOwner);
         }
 
         public void Set(string aName, string aText) { Ui(() => Control<Control>(aName).Text = aText); }
@@ -70,7 +76,7 @@ namespace CobraSync.Tests
         {
             var lBox = Dialog(f => f.GetType().Name == "MessageBoxForm");
             if (lBox == null) return null;
-            var lText = (string)lBox.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lBox);
+            var lText = Field<string>(lBox, "msgbox_text");
             Ui(() => { lBox.DialogResult = aAnswer; lBox.Close(); return 0; });
             Thread.Sleep(200);
             return lText;
@@ -79,7 +85,7 @@ namespace CobraSync.Tests
         /// <summary>Clicks a button of the form or of an open dialog.</summary>
         public void Press(Control aOwner, string aButton)
         {
-            Form.BeginInvoke((Action)(() => ((Button)aOwner.GetType().GetField(aButton, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(aOwner)).PerformClick()));
+            Form.BeginInvoke((Action)(() => Field<Button>(aOwner, aButton).PerformClick()));
             Ui(() => 0);
         }
 

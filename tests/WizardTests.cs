@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Comun;
@@ -27,9 +26,20 @@ namespace CobraSync.Tests
 
         public void Dispose() { Directory.SetCurrentDirectory(Folder); }
 
-        static T Field<T>(object aForm, string aName)
+        static T Field<T>(object aForm, string aName) { return WizardRunner.Field<T>(aForm, aName); }
+
+        /// <summary>Opens the add-company dialog with adWIZ chosen.</summary>
+        static Form AddDialog(WizardRunner aWizard)
         {
-            return (T)aForm.GetType().GetField(aName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(aForm);
+            aWizard.Press(aWizard.Form, "btn002EmpresasAdd");
+            var lDialog = aWizard.Dialog(f => f is WeldevoAddEmpresa);
+            Assert.NotNull(lDialog);
+            aWizard.Ui(() =>
+            {
+                var lEmpresas = Field<ComboBox>(lDialog, "cbxEmpresa");
+                return lEmpresas.SelectedIndex = lEmpresas.Items.Cast<System.Data.DataRowView>().ToList().FindIndex(r => r["emp_nom"].ToString() == "adWIZ");
+            });
+            return lDialog;
         }
 
         static string OpenMessage(WizardRunner aWizard)
@@ -43,13 +53,9 @@ namespace CobraSync.Tests
             aWizard.Click("Siguiente");
             Assert.Null(OpenMessage(aWizard));
             Assert.Equal(1, aWizard.Page);
-            aWizard.Press(aWizard.Form, "btn002EmpresasAdd");
-            var lDialog = aWizard.Dialog(f => f is WeldevoAddEmpresa);
-            Assert.NotNull(lDialog);
+            var lDialog = AddDialog(aWizard);
             aWizard.Ui(() =>
             {
-                var lEmpresas = Field<ComboBox>(lDialog, "cbxEmpresa");
-                lEmpresas.SelectedIndex = lEmpresas.Items.Cast<System.Data.DataRowView>().ToList().FindIndex(r => r["emp_nom"].ToString() == "adWIZ");
                 Field<TextBox>(lDialog, "edtLicencia").Text = "LIC-WIZ";
                 Field<TextBox>(lDialog, "edtCertificado").Text = "Csd#1";
                 return 0;
@@ -100,14 +106,7 @@ namespace CobraSync.Tests
                 Assert.Equal("WIZ010101AAA|C:\\Compac\\Empresas\\adWIZ|LIC-WIZ|CTEXTOEXTRA3", string.Join("|", new[] { "rfc", "alias", "licence", "campoHashSync" }.Select(a => lEmpresa.Attribute(a).Value)));
                 Assert.Equal("Csd#1", lEmpresa.Attribute("certificadoPassword").Value.DecryptAES());
 
-                lWizard.Press(lWizard.Form, "btn002EmpresasAdd");
-                var lDialog = lWizard.Dialog(f => f is WeldevoAddEmpresa);
-                lWizard.Ui(() =>
-                {
-                    var lEmpresas = Field<ComboBox>(lDialog, "cbxEmpresa");
-                    lEmpresas.SelectedIndex = lEmpresas.Items.Cast<System.Data.DataRowView>().ToList().FindIndex(r => r["emp_nom"].ToString() == "adWIZ");
-                    return 0;
-                });
+                var lDialog = AddDialog(lWizard);
                 lWizard.Press(lDialog, "btnAceptar");
                 Assert.Equal("La licencia de BriteVex Cobra es obligatoria.", lWizard.CloseMessage());
                 lWizard.Ui(() => Field<TextBox>(lDialog, "edtLicencia").Text = "OTRA");

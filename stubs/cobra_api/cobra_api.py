@@ -153,17 +153,16 @@ class Handler(BaseHTTPRequestHandler):
     def upload(self, folder, path, sent):
         name = path.rsplit("/", 1)[1]
         target = os.path.join(folder, "received", name + ".xml")
+        # A CFDI is kept whole; other uploads keep their rows, a document sent again replacing the one before.
+        items = [sent] if name == "cfdi" else list(sent)
         tree = load(target, "Cfdis" if name == "cfdi" else sent.tag)
         root = tree.getroot()
-        for item in [] if name == "cfdi" else list(sent):
-            key = item.findtext("DocumentoId") if name == "documents" else None
-            if key is not None:
+        for item in items:
+            if name == "documents":
                 for old in root.findall(item.tag):
-                    if old.findtext("DocumentoId") == key:
+                    if old.findtext("DocumentoId") == item.findtext("DocumentoId"):
                         root.remove(old)
             root.append(item)
-        if name == "cfdi":
-            root.append(sent)
         save(tree, target)
         return self.send(200, reply(UPLOADS[path], Success=1))
 

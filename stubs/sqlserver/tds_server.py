@@ -151,11 +151,12 @@ def column_kind(rows, i):
         v = row[i]
         if v is None:
             continue
-        if isinstance(v, bool) or isinstance(v, int):
-            k = "int" if -2**31 <= v < 2**31 else "bigint"
-            kind = k if kind in (None, "int", k) else ("float" if kind == "float" else "text" if kind == "text" else k)
+        if isinstance(v, int):
+            if kind in (None, "int"):
+                kind = "int" if -2**31 <= v < 2**31 else "bigint"
         elif isinstance(v, float):
-            kind = "float" if kind in (None, "int", "bigint", "float") else "text"
+            if kind != "text":
+                kind = "float"
         else:
             kind = "text"
     return kind or "text"
