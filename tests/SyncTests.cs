@@ -132,6 +132,7 @@ namespace CobraSync.Tests
 
             lLog = Run();
             Assert.Contains("se sincronizaron [0] Documentos.", lLog);
+            Assert.Contains("se sincronizaron [0] Documentos abonos.", lLog);
             Assert.Contains("se sincronizaron [0] Clientes.", lLog);
         }
 
@@ -163,8 +164,12 @@ namespace CobraSync.Tests
         {
             Settings(Company("adPAGOS", "PAG010101AAA", "LIC-PAG"));
             Factura("adPAGOS", 2, 300, 1);
+            Factura("adPAGOS", 3, 30);
             ApiCompanies("PAG010101AAA", "LIC-PAG", "2");
-            ApiFile("PAG010101AAA", "payments.xml", "<Pagos>" + Pago("P-1", 400, 1, 1, 400) + Pago("P-2", 10, 99, 99, 10) + Pago("P-3", 10, 2, 2, 10) + "</Pagos>");
+            // P-4 salda 100 de la factura 1 y luego excede el saldo de la factura 3: no queda abono ni asociación.
+            var lSplit = Pago("P-4", 150, 1, 1, 100).Replace("</Abono></Abonos>", "</Abono><Abono><DocumentoId>3</DocumentoId><ConceptoCodigo>4</ConceptoCodigo>"
+                + "<DocumentoSerie>A</DocumentoSerie><DocumentoFolio>3</DocumentoFolio><AsociacionImporte>50</AsociacionImporte></Abono></Abonos>");
+            ApiFile("PAG010101AAA", "payments.xml", "<Pagos>" + Pago("P-1", 400, 1, 1, 400) + Pago("P-2", 10, 99, 99, 10) + Pago("P-3", 10, 2, 2, 10) + lSplit + "</Pagos>");
             Run();
             var lResults = Received("PAG010101AAA", "results_payments.xml").Root.Elements("PagoResultado").Select(r => r.Element("Pago")).ToList();
             var lOk = lResults.Single(r => r.Element("PagoId").Value == "P-1");
@@ -178,6 +183,9 @@ namespace CobraSync.Tests
             Assert.Equal("3", lLocked.Element("Resultado").Value);
             Assert.Contains("está bloqueado", lLocked.Element("ErrorDescripcion").Value);
             Assert.Equal("300", Scalar("SELECT CPENDIENTE FROM [adPAGOS].dbo.admDocumentos WHERE CIDDOCUMENTO = 2"));
+            Assert.Contains("excede el saldo pendiente", lResults.Single(r => r.Element("PagoId").Value == "P-4").Element("ErrorDescripcion").Value);
+            Assert.Equal("1", Scalar("SELECT COUNT(*) FROM [adPAGOS].dbo.admDocumentos WHERE CIDCONCEPTODOCUMENTO = 9"));
+            Assert.Equal("30", Scalar("SELECT CPENDIENTE FROM [adPAGOS].dbo.admDocumentos WHERE CIDDOCUMENTO = 3"));
             Assert.Empty(XDocument.Load(Path.Combine(StandIns.ApiData, "PAG010101AAA", "payments.xml")).Root.Elements());
         }
 
@@ -210,8 +218,10 @@ namespace CobraSync.Tests
             PaidCompany();
             ApiFile("PAG010101AAA", "payments_sign.xml", "<Documentos><Documento><DocumentoId>2</DocumentoId><ConceptoCodigo>9</ConceptoCodigo><DocumentoSerie></DocumentoSerie><DocumentoFolio>1</DocumentoFolio></Documento></Documentos>");
             Run();
-            Assert.Equal("1", Received("PAG010101AAA", "results_payments_sign.xml").Root.Element("PagoResultado").Element("Pago").Element("Resultado").Value);
+            var lSigned = Received("PAG010101AAA", "results_payments_sign.xml").Root.Element("PagoResultado").Element("Pago");
+            Assert.Equal("1", lSigned.Element("Resultado").Value);
             var lUuid = Scalar("SELECT CUUID FROM [adPAGOS].dbo.admFoliosDigitales WHERE CIDDOCTO = 2 AND CESTADO = 2");
+            Assert.Equal(lUuid, lSigned.Element("DocumentoFolioFiscal").Value);
             Assert.Equal(lUuid, Received("PAG010101AAA", "cfdi.xml").Descendants("TimbreFiscalDigital").Single().Attribute("UUID").Value);
             Assert.Equal("201", Scalar("SELECT CNOORDEN FROM [adPAGOS].dbo.admFoliosDigitales WHERE CIDDOCTO = 2"));
             Assert.True(File.Exists(Path.Combine(Entrega, "F1.xml")));
@@ -221,6 +231,7 @@ namespace CobraSync.Tests
             Assert.Equal("1", Received("PAG010101AAA", "results_payments_cancel.xml").Root.Element("PagoResultado").Element("Pago").Element("Resultado").Value);
             Assert.Equal("3", Scalar("SELECT CESTADO FROM [adPAGOS].dbo.admFoliosDigitales WHERE CIDDOCTO = 2"));
             Assert.Equal("1", Scalar("SELECT CCANCELADO FROM [adPAGOS].dbo.admDocumentos WHERE CIDDOCUMENTO = 2"));
+            Assert.Equal("1000", Scalar("SELECT CPENDIENTE FROM [adPAGOS].dbo.admDocumentos WHERE CIDDOCUMENTO = 1"));
         }
 
         [Fact]

@@ -87,7 +87,7 @@ namespace DalriRen
                         {
                             lDocHashRecord = "#SYNC#";//GUARANTEE SYNC FORCING
                         }
-                        else if (lSyncType == TWeldevoSyncType.ByTime)
+                        else if (lSyncType == TWeldevoSyncType.OnlyDownload)
                         {
                             if (lStringComparer.Compare(lDocHashRecord, lNewHash) == 0)
                             {

@@ -31,6 +31,7 @@ namespace DalriRen
 
 			SdkComercial.onAltaDocumentoErrorEvent += new EventHandler<SdkComercialArgs>(WeldevoEvents.onAltaDocumentoErrorEvent);
 			SdkComercial.onSaldarDocumentoErrorEvent += new EventHandler<SdkComercialArgs>(WeldevoEvents.onSaldarDocumentoErrorEvent);
+			SdkComercial.onSaldarDocumentoAftertEvent += new EventHandler<SdkComercialArgs>(WeldevoEvents.onSaldarDocumentoAfterEvent);
 
 				Int32 vRegistrosSincronizados = 0;
 				// Obtener los pagos pendientes de sincronizar

@@ -30,6 +30,7 @@ namespace DalriRen
 
             lSdk.onAltaDocumentoErrorEvent += DalriRen.WeldevoEvents.onAltaDocumentoErrorEvent;
             lSdk.onSaldarDocumentoErrorEvent += DalriRen.WeldevoEvents.onSaldarDocumentoErrorEvent;
+            lSdk.onSaldarDocumentoAftertEvent += DalriRen.WeldevoEvents.onSaldarDocumentoAfterEvent;
 
             int lSyncedDocsCount = 0;
 

@@ -37,6 +37,24 @@ namespace DalriRen
             LastDocKey = (String)e.key;
             LastDocIde = 0;
         }
+
+        public static void onSaldarDocumentoAfterEvent(object sender, ComLib.SdkComercialArgs e)
+        {
+            foreach (System.Data.DataRow lRow in e.Datos.Rows)
+            {
+                if (lRow["doc_key"].ToString() != (String)e.key) continue;
+                Asociaciones.Add(new TAsociacion
+                {
+                    CargoConceptoCodigo = lRow["car_cpt"].ToString(),
+                    CargoDocumentoSerie = lRow["car_ser"].ToString(),
+                    CargoDocumentoFolio = Convert.ToDouble(lRow["car_fol"]),
+                    AbonoConceptoCodigo = lRow["abo_cpt"].ToString(),
+                    AbonoDocumentoSerie = lRow["abo_ser"].ToString(),
+                    AbonoDocumentoFolio = Convert.ToDouble(lRow["abo_fol"])
+                });
+                break;
+            }
+        }
 #endregion
 
     }

@@ -385,6 +385,11 @@ int fCancelaDocumentoConMotivo(const char *motivo, const char *uuid) {
     inum(b, R_DOC.id);
     if (qid("SELECT COUNT(*) FROM admFoliosDigitales WHERE CIDDOCTO = ? AND CESTADO = 2", b, NULL, NULL) && check_password(cancel_pass)) return 10;
     q("UPDATE admDocumentos SET CCANCELADO = 1, CPENDIENTE = 0 WHERE CIDDOCUMENTO = ?", NULL, 0, b);
+    /* A cancelled payment settles nothing: its amounts go back to the documents it paid. */
+    q("UPDATE admDocumentos SET CPENDIENTE = CPENDIENTE + (SELECT TOTAL(a.CIMPORTEABONO) FROM admAsocCargosAbonos a "
+      "WHERE a.CIDDOCUMENTOABONO = ?1 AND a.CIDDOCUMENTOCARGO = admDocumentos.CIDDOCUMENTO) "
+      "WHERE CIDDOCUMENTO IN (SELECT CIDDOCUMENTOCARGO FROM admAsocCargosAbonos WHERE CIDDOCUMENTOABONO = ?1)", NULL, 0, b);
+    q("DELETE FROM admAsocCargosAbonos WHERE CIDDOCUMENTOABONO = ?", NULL, 0, b);
     q("UPDATE admFoliosDigitales SET CESTADO = 3, CFECHACANC = ?, CHORACANC = ? WHERE CIDDOCTO = ? AND CESTADO = 2", NULL, 0,
       today(hoy, "%Y-%m-%d 00:00:00"), today(hora, "%H:%M:%S"), b);
     (void)motivo; (void)uuid;

@@ -95,6 +95,7 @@ namespace MimeNix
                     if (lComercialDoc["CESTADO"].ToString() != "2")
                     {
                         lComercialSdk.fEmitirDocumento(lDocumentConceptCode, lDocumentSerie, lDocumentFolio, SelloPassword);
+                        lComercialDoc = DalriRen.Ado.ExecuteQuery(lCommand).Rows[0];
                     }
                     // Generar XML de confirmación
                     XElement lPagoNodePut = new XElement("PagoResultado",
