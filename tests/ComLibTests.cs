@@ -65,18 +65,20 @@ namespace CobraSync.Tests
             Sdk.fAltaUnidad(Xml("UnidadesMedida", "<uni_cod>PZ</uni_cod><uni_des>Pieza</uni_des>"));
             Assert.Equal("2|PZ", Scalar("SELECT CONCAT(COUNT(*), '|', MAX(CASE WHEN CNOMBREUNIDAD = 'Pieza' THEN CABREVIATURA END)) FROM [adLIB].dbo.admUnidadesMedidaPeso"));
 
-            Sdk.fAltaAlmacen(Xml("Almacenes", "<alm_cod>1</alm_cod><alm_des>General</alm_des>"));
+            Sdk.fAltaAlmacen(Xml("Almacenes", "<alm_cod>1</alm_cod><alm_des>General</alm_des><alm_tx1>Norte</alm_tx1>"));
             Sdk.fAltaAgentes(Xml("Agentes", "<age_cod>A1</age_cod><age_nom>Ana</age_nom><age_tip>1</age_tip>"));
             Sdk.fAltaProductos(Xml("Productos", "<pro_cod>P1</pro_cod><pro_des>Tornillo</pro_des><uni_des>Pieza</uni_des><pro_p01>2.5</pro_p01>"));
             Sdk.fAltaProductos(Xml("Productos", "<pro_cod>P1</pro_cod><pro_des>Tornillo largo</pro_des>"));
-            Assert.Equal("General", Scalar("SELECT CNOMBREALMACEN FROM [adLIB].dbo.admAlmacenes WHERE CCODIGOALMACEN = '1'"));
+            Assert.Equal("General|Norte", Scalar("SELECT CONCAT(CNOMBREALMACEN, '|', CTEXTOEXTRA1) FROM [adLIB].dbo.admAlmacenes WHERE CCODIGOALMACEN = '1'"));
             Assert.Equal("Ana", Scalar("SELECT CNOMBREAGENTE FROM [adLIB].dbo.admAgentes WHERE CCODIGOAGENTE = 'A1'"));
             Assert.Equal("Tornillo largo|2.5", Scalar("SELECT CONCAT(CNOMBREPRODUCTO, '|', CPRECIO1) FROM [adLIB].dbo.admProductos WHERE CCODIGOPRODUCTO = 'P1'"));
 
             Sdk.fAltaCteProv(Xml("Clientes", "<cte_cod>C002</cte_cod><cte_nom>Cliente Dos</cte_nom><cte_rfc>XEXX010101000</cte_rfc><cte_tip>1</cte_tip>"
                 + "<fis_cal>Reforma</fis_cal><fis_cpo>06600</fis_cpo><env_cal>Juarez</env_cal>"));
             Assert.Equal("Cliente Dos", Scalar("SELECT CRAZONSOCIAL FROM [adLIB].dbo.admClientes WHERE CCODIGOCLIENTE = 'C002'"));
-            Assert.Equal("Reforma|06600", Scalar("SELECT CONCAT(d.CNOMBRECALLE, '|', d.CCODIGOPOSTAL) FROM [adLIB].dbo.admDomicilios d "
+            // Importado otra vez, el cliente conserva una sola dirección fiscal, con la calle nueva.
+            Sdk.fAltaCteProv(Xml("Clientes", "<cte_cod>C002</cte_cod><cte_nom>Cliente Dos</cte_nom><cte_rfc>XEXX010101000</cte_rfc><fis_cal>Insurgentes</fis_cal>"));
+            Assert.Equal("1|Insurgentes|06600", Scalar("SELECT CONCAT(COUNT(*), '|', MAX(d.CNOMBRECALLE), '|', MAX(d.CCODIGOPOSTAL)) FROM [adLIB].dbo.admDomicilios d "
                 + "JOIN [adLIB].dbo.admClientes c ON c.CIDCLIENTEPROVEEDOR = d.CIDCATALOGO WHERE c.CCODIGOCLIENTE = 'C002' AND d.CTIPODIRECCION = 0"));
             Assert.Equal("Juarez", Scalar("SELECT CNOMBRECALLE FROM [adLIB].dbo.admDomicilios WHERE CTIPODIRECCION = 1"));
         }

@@ -263,14 +263,14 @@ namespace ComLib
             }
             Admin.fSetDatoAlmacen("cNombreAlmacen", aAlmacen["alm_des"]);
             if (aAlmacen.Table.Columns.Contains("alm_sc1")) Admin.fSetDatoAlmacen("cSegContAlmacen", aAlmacen["alm_sc1"]);
-            if (aAlmacen.Table.Columns.Contains("alm_tx1")) Admin.fSetDatoProducto("cTextoExtra1", aAlmacen["alm_tx1"]);
-            if (aAlmacen.Table.Columns.Contains("alm_tx2")) Admin.fSetDatoProducto("cTextoExtra2", aAlmacen["alm_tx2"]);
-            if (aAlmacen.Table.Columns.Contains("alm_tx3")) Admin.fSetDatoProducto("cTextoExtra3", aAlmacen["alm_tx3"]);
-            if (aAlmacen.Table.Columns.Contains("alm_fx1")) Admin.fSetDatoProducto("cFechaExtra", DateTime.Parse(aAlmacen["alm_fx1"].ToString()).ToString("MM/dd/yyyy"));
-            if (aAlmacen.Table.Columns.Contains("alm_ix1")) Admin.fSetDatoProducto("cTextoExtra1", aAlmacen["alm_ix1"]);
-            if (aAlmacen.Table.Columns.Contains("alm_ix2")) Admin.fSetDatoProducto("cTextoExtra2", aAlmacen["alm_ix2"]);
-            if (aAlmacen.Table.Columns.Contains("alm_ix3")) Admin.fSetDatoProducto("cTextoExtra3", aAlmacen["alm_ix3"]);
-            if (aAlmacen.Table.Columns.Contains("alm_ix4")) Admin.fSetDatoProducto("cTextoExtra4", aAlmacen["alm_ix4"]);
+            if (aAlmacen.Table.Columns.Contains("alm_tx1")) Admin.fSetDatoAlmacen("cTextoExtra1", aAlmacen["alm_tx1"]);
+            if (aAlmacen.Table.Columns.Contains("alm_tx2")) Admin.fSetDatoAlmacen("cTextoExtra2", aAlmacen["alm_tx2"]);
+            if (aAlmacen.Table.Columns.Contains("alm_tx3")) Admin.fSetDatoAlmacen("cTextoExtra3", aAlmacen["alm_tx3"]);
+            if (aAlmacen.Table.Columns.Contains("alm_fx1")) Admin.fSetDatoAlmacen("cFechaExtra", DateTime.Parse(aAlmacen["alm_fx1"].ToString()).ToString("MM/dd/yyyy"));
+            if (aAlmacen.Table.Columns.Contains("alm_ix1")) Admin.fSetDatoAlmacen("cTextoExtra1", aAlmacen["alm_ix1"]);
+            if (aAlmacen.Table.Columns.Contains("alm_ix2")) Admin.fSetDatoAlmacen("cTextoExtra2", aAlmacen["alm_ix2"]);
+            if (aAlmacen.Table.Columns.Contains("alm_ix3")) Admin.fSetDatoAlmacen("cTextoExtra3", aAlmacen["alm_ix3"]);
+            if (aAlmacen.Table.Columns.Contains("alm_ix4")) Admin.fSetDatoAlmacen("cTextoExtra4", aAlmacen["alm_ix4"]);
 
             Admin.fGuardaAlmacen();
             if (aAlmacen.Table.Columns.Contains("alm_ide")) aAlmacen["alm_ide"] = Admin.fLeeIntAlmacen("cIdAlmacen");
@@ -723,7 +723,7 @@ namespace ComLib
             bool lEsAlta;
             try
             {
-                Admin.fBuscaDireccionCteProv(aCatCod, (byte)aDirTip);
+                Admin.fBuscaDireccionCteProv(aDireccionRow["cte_cod"], (byte)aDirTip);
                 Admin.fEditaDireccion();
                 lEsAlta = false;
             }
