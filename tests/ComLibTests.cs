@@ -124,6 +124,12 @@ namespace CobraSync.Tests
             Sdk.fAltaDocumento(Table("doc_key cpt_cod cte_cod doc_net doc_ide", new object[] { "F4", "4", "C999", "10", 0 }), true);
             Assert.Equal(new object[] { "F3", "F4" }, lErrors);
             Assert.Equal("0", Scalar("SELECT COUNT(*) FROM [adLIB].dbo.admDocumentos WHERE CTOTAL = 10"));
+
+            // Un cargo sin importe de impuesto no se registra y el lote sigue.
+            Sdk.fAltaDocumento(Table("doc_key cpt_cod cte_cod doc_net doc_ide doc_ii1 doc_ip1", new object[] { "F5", "4", "C001", "20", 0, "", "16" },
+                new object[] { "F6", "4", "C001", "30", 0, "0", "16" }), true);
+            Assert.Equal(new object[] { "F3", "F4", "F5" }, lErrors);
+            Assert.Equal("0|1", Scalar("SELECT CONCAT(SUM(CASE WHEN CTOTAL = 20 THEN 1 ELSE 0 END), '|', SUM(CASE WHEN CTOTAL = 30 THEN 1 ELSE 0 END)) FROM [adLIB].dbo.admDocumentos"));
         }
 
         [Fact]

@@ -26,6 +26,12 @@ namespace CobraSync.Tests
             var lApp = WeldevoEmpresasConfigFile.GetConfigDocument().Root.Element("AppSettings");
             Assert.Equal("Clave#Sql1", lApp.Element("SqlServer").Attribute("password").Value);
             Assert.Equal("Clave#Adm", lApp.Element("Comercial").Attribute("password").Value);
+
+            // Guardado otra vez después de leerlo, el archivo conserva las contraseñas cifradas.
+            WeldevoEmpresasConfigFile.Save();
+            Fixture.ForgetSettings();
+            lApp = WeldevoEmpresasConfigFile.GetConfigDocument().Root.Element("AppSettings");
+            Assert.Equal("Clave#Sql1|Clave#Adm", lApp.Element("SqlServer").Attribute("password").Value + "|" + lApp.Element("Comercial").Attribute("password").Value);
         }
 
         [Fact]
@@ -42,6 +48,12 @@ namespace CobraSync.Tests
             var lApp = WeldevoEmpresasConfigFile.GetConfigDocument().Root.Element("AppSettings");
             Assert.Equal("(local)", lApp.Element("SqlServer").Attribute("servidor").Value);
             Assert.True(File.Exists(Const.WeldevoSyncEmpresasPath.Replace("CobraSyncEmpresas", "CobraSyncEmpresas_old")));
+            Assert.False(File.Exists(Const.WeldevoSyncEmpresasPath));
+
+            // Otra vez, con el respaldo anterior ya guardado.
+            lDoc.Save(Const.WeldevoSyncEmpresasPath);
+            Fixture.ForgetSettings();
+            Assert.Equal("(local)", WeldevoEmpresasConfigFile.GetConfigDocument().Root.Element("AppSettings").Element("SqlServer").Attribute("servidor").Value);
             Assert.False(File.Exists(Const.WeldevoSyncEmpresasPath));
         }
     }

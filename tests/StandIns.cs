@@ -32,10 +32,10 @@ namespace CobraSync.Tests
             WaitFor(SqlPort);
         }
 
-        public void StartApi()
+        public void StartApi(string aPrefix = "cobrasync")
         {
             Directory.CreateDirectory(ApiData);
-            Api = Start("stubs/cobra_api/cobra_api.py", "--data", ApiData);
+            Api = Start("stubs/cobra_api/cobra_api.py", "--data", ApiData, "--prefix", aPrefix);
             WaitFor(18080);
         }
 

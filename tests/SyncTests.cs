@@ -79,6 +79,25 @@ namespace CobraSync.Tests
             {
                 Stands.StartApi();
             }
+
+            // Con el prefijo vacío en la configuración, los servicios se llaman en la raíz de la URL.
+            var lConfig = Path.Combine(Fixture.Bin, "CobraComSync.exe.config");
+            var lOriginal = File.ReadAllText(lConfig);
+            Stands.StopApi();
+            Stands.StartApi("");
+            try
+            {
+                File.WriteAllText(lConfig, lOriginal.Replace("value=\"cobrasync\"", "value=\"\""));
+                ApiCompanies("UNO010101AAA", "LIC-UNO", "2");
+                Assert.DoesNotContain("no són válidas", Run());
+                Assert.Equal("UNO010101AAA", Received("UNO010101AAA", "validateCompany.xml").Root.Element("Rfc").Value);
+            }
+            finally
+            {
+                File.WriteAllText(lConfig, lOriginal);
+                Stands.StopApi();
+                Stands.StartApi();
+            }
         }
 
         [Fact]
@@ -134,6 +153,13 @@ namespace CobraSync.Tests
             Assert.Contains("se sincronizaron [0] Documentos.", lLog);
             Assert.Contains("se sincronizaron [0] Documentos abonos.", lLog);
             Assert.Contains("se sincronizaron [0] Clientes.", lLog);
+
+            // Una licencia que el servicio deja de aceptar a media subida detiene la de clientes.
+            ApiCompanies("SUB010101AAA", "LIC-OTRA", "2");
+            Stands.StopApi();
+            Stands.StartApi();
+            Assert.Throws<UnauthorizedAccessException>(() => DalriRen.SyncCustomers.Ejecuta(new object[] { @"C:\Compac\Empresas\adSUBE", "SUB010101AAA", "LIC-SUB",
+                "CTEXTOEXTRA3", "0", Comun.TWeldevoSyncType.OnlyUpload, "", null, true }));
         }
 
         [Fact]
@@ -169,7 +195,8 @@ namespace CobraSync.Tests
             // P-4 salda 100 de la factura 1 y luego excede el saldo de la factura 3: no queda abono ni asociación.
             var lSplit = Pago("P-4", 150, 1, 1, 100).Replace("</Abono></Abonos>", "</Abono><Abono><DocumentoId>3</DocumentoId><ConceptoCodigo>4</ConceptoCodigo>"
                 + "<DocumentoSerie>A</DocumentoSerie><DocumentoFolio>3</DocumentoFolio><AsociacionImporte>50</AsociacionImporte></Abono></Abonos>");
-            ApiFile("PAG010101AAA", "payments.xml", "<Pagos>" + Pago("P-1", 400, 1, 1, 400) + Pago("P-2", 10, 99, 99, 10) + Pago("P-3", 10, 2, 2, 10) + lSplit + "</Pagos>");
+            ApiFile("PAG010101AAA", "payments.xml", "<Pagos>" + Pago("P-1", 400, 1, 1, 400) + Pago("P-2", 10, 99, 99, 10) + Pago("P-3", 10, 2, 2, 10) + lSplit
+                + Pago("P-5", 20, 1, 1, 20).Replace("MXN", "EUR") + "</Pagos>");
             Run();
             var lResults = Received("PAG010101AAA", "results_payments.xml").Root.Elements("PagoResultado").Select(r => r.Element("Pago")).ToList();
             var lOk = lResults.Single(r => r.Element("PagoId").Value == "P-1");
@@ -186,6 +213,7 @@ namespace CobraSync.Tests
             Assert.Contains("excede el saldo pendiente", lResults.Single(r => r.Element("PagoId").Value == "P-4").Element("ErrorDescripcion").Value);
             Assert.Equal("1", Scalar("SELECT COUNT(*) FROM [adPAGOS].dbo.admDocumentos WHERE CIDCONCEPTODOCUMENTO = 9"));
             Assert.Equal("30", Scalar("SELECT CPENDIENTE FROM [adPAGOS].dbo.admDocumentos WHERE CIDDOCUMENTO = 3"));
+            Assert.Contains("La moneda EUR No se encuentra registrada", lResults.Single(r => r.Element("PagoId").Value == "P-5").Element("ErrorDescripcion").Value);
             Assert.Empty(XDocument.Load(Path.Combine(StandIns.ApiData, "PAG010101AAA", "payments.xml")).Root.Elements());
         }
 
@@ -204,8 +232,11 @@ namespace CobraSync.Tests
         public void EditedPaymentIsSettledAgain()
         {
             PaidCompany();
-            ApiFile("PAG010101AAA", "payments_edited.xml", "<Pagos>" + Pago("P-1", 400, 1, 1, 250, "2") + "</Pagos>");
+            ApiFile("PAG010101AAA", "payments_edited.xml", "<Pagos>" + Pago("P-9", 10, 99, 99, 10, "7") + Pago("P-1", 400, 1, 1, 250, "2") + "</Pagos>");
             Run();
+            var lMissing = Received("PAG010101AAA", "results_payments.xml").Root.Elements("PagoResultado").Select(r => r.Element("Pago")).Single(p => p.Element("PagoId").Value == "7");
+            Assert.Equal("3", lMissing.Element("Resultado").Value);
+            Assert.Contains("no está registrado", lMissing.Element("ErrorDescripcion").Value);
             var lResult = Received("PAG010101AAA", "results_payments.xml").Root.Elements("PagoResultado").Last().Element("Pago");
             Assert.Equal("1", lResult.Element("Resultado").Value);
             Assert.Equal("750", Scalar("SELECT CPENDIENTE FROM [adPAGOS].dbo.admDocumentos WHERE CIDDOCUMENTO = 1"));

@@ -155,6 +155,11 @@ namespace CobraSync.Tests
             Assert.Equal("PT30M", lTask.Element("TimeTrigger").Attribute("Interval").Value);
             Assert.Equal("\"" + Path.Combine(Fixture.Bin, "CobraComSync.exe") + "\"", lTask.Element("Exec").Attribute("Path").Value);
             Assert.Equal("-h", lTask.Element("Exec").Attribute("Arguments").Value);
+
+            // Abierto otra vez, el asistente muestra el intervalo guardado.
+            Fixture.ForgetSettings();
+            using (var lWizard = new WizardRunner())
+                Assert.Equal(30, lWizard.Ui(() => lWizard.Control<ComboBox>("cbx003SincronizarCada").SelectedValue));
         }
     }
 }

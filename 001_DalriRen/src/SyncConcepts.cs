@@ -56,7 +56,6 @@ namespace DalriRen
 					_xConcept.Add(new XElement("DocumentoTipo", _dr["doc_tip"]));
 					_xConcept.Add(new XElement("Version", _dr["cfd_ver"]));
 					_xConcept.Add(new XElement("ConceptoEstado", _dr["cfd_sts"]));
-					_newConcepts++;
 					_conceptsXml.Add(_xConcept);
 				}
 
@@ -69,6 +68,7 @@ namespace DalriRen
 					{
 						foreach (DataRow _dr in _dt.Rows)
 						{
+							_newConcepts++;
 							if (_showStatus)
 							{
 								if (!isTest)
@@ -77,6 +77,8 @@ namespace DalriRen
 							}
 						}
 					}
+					else
+						Log.Error("Empresa [{0}] notifica conceptos [{1}]", _comercialPath, _httpDoc.ToString(SaveOptions.DisableFormatting));
 				}
 
 				if (!isTest)

@@ -98,14 +98,14 @@ namespace DalriRen
 							try
 							{
 								string _httpResp = ApiInvoke.Customers(_authKey, _key, _customerDoc);
-								_newCustomers++;
-								if (_showStatus)
-									Log.Info("Empresa [{0}] customer [{1}] sincronizado.",
-										_comercialPath, _dr["cte_cod"]);
 
 								XDocument _respDoc = XDocument.Parse(_httpResp);
 								if (_respDoc.Element("CustomersResponse").Element("Success").Value == "1")
 								{
+									_newCustomers++;
+									if (_showStatus)
+										Log.Info("Empresa [{0}] customer [{1}] sincronizado.",
+											_comercialPath, _dr["cte_cod"]);
 									string _updateSql = CommandTexts.CUSTOMER_UPDATE;
 									_updateSql = _updateSql.Replace("{hash_field}", _hashField);
 									_updateSql = _updateSql.Replace("{emp_ali}", _lEmpAlias);
@@ -129,6 +129,9 @@ namespace DalriRen
 							}
 						}
 					}
+				} catch (UnauthorizedAccessException)
+				{
+					throw;
 				} catch (Exception ex)
 				{
 					Log.Error("Empresa [{0}] cliente [{1}] error [{2}] stacktrace [{3}]", _lEmpAlias, _customerId, ex.Message, ex.StackTrace);

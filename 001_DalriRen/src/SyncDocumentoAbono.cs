@@ -105,15 +105,15 @@ namespace DalriRen
                     {
                         //2 Send WebAPI
                         string lResponseXML = SoldeRex.ApiInvoke.Documents(lRFC, lLicencia, lExportXMLDoc);
-                        lSyncedDocsCount++;
-                        if (lLogInExtremeDetail)
-                        {
-                            Comun.Log.Info("Empresa [{0}] documento abono [concepto {1} folio {2}{3}] sincronizado.", lEmpresaRuta, lResultRow["ccp_cod"], lResultRow["abo_ser"], lResultRow["abo_fol"]);
-                        }
                         XDocument lResponseXD = XDocument.Parse(lResponseXML);
                         XElement lResponseRowXML = lResponseXD.Element("DocumentsResponse").Element("Success");
                         if (lResponseRowXML.Value == "1")
                         {
+                            lSyncedDocsCount++;
+                            if (lLogInExtremeDetail)
+                            {
+                                Comun.Log.Info("Empresa [{0}] documento abono [concepto {1} folio {2}{3}] sincronizado.", lEmpresaRuta, lResultRow["ccp_cod"], lResultRow["abo_ser"], lResultRow["abo_fol"]);
+                            }
                             //sql de actualización (HashFile en Servidor)
                             string lQueryText = DalriRen.CommandTexts.DOCUMENT_UPDATE;
                             lQueryText = lQueryText.Replace("{emp_ali}", lEmpresaRuta_alias);

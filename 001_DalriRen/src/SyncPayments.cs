@@ -187,7 +187,8 @@ namespace DalriRen
 				{
 	              aSdk.fBorrarAsociacion(Asociacion.CargoConceptoCodigo, Asociacion.CargoDocumentoSerie, Asociacion.CargoDocumentoFolio, Asociacion.AbonoConceptoCodigo, Asociacion.AbonoDocumentoSerie, Asociacion.AbonoDocumentoFolio);
 				}
-				catch{
+				catch (Exception ex){
+					Log.Error(ex);
 				}
             }
         }
@@ -198,8 +199,9 @@ namespace DalriRen
             {
                 aSdk.fBorraDocumento(aDocumentoAbonoId);
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Error(ex);
             }
         }
 
@@ -327,8 +329,7 @@ namespace DalriRen
 				DataTable Dt = Ado.ExecuteQuery(SqlCommand);
 				if (Dt == null || Dt.Rows.Count == 0)
 				{
-					Log.Error("La moneda " + currencyName + " No se encuentra registrada en el sistema comercial");
-					return Ret;
+					throw new Exception("La moneda " + currencyName + " No se encuentra registrada en el sistema comercial");
 				}
 
 				DataRow Dr = Dt.Rows[0];
@@ -338,7 +339,7 @@ namespace DalriRen
 			catch(Exception) 
 			{
  				Log.Error("La moneda " + currencyName + " No se encuentra registrada en el sistema comercial");
-				return Ret;
+				throw;
 			}
 		}
 		#endregion

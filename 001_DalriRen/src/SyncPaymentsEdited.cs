@@ -146,9 +146,9 @@ namespace DalriRen
                         Log.Error(lEx);
                     }
                 }
-                catch (Exception)
+                catch (Exception lEx)
                 {
-                    throw;                    
+                    WeldevoPaymentError(lEx, (string)lPago.Element("DocumentIdBritevex"));
                 }
                 
 
@@ -199,8 +199,9 @@ namespace DalriRen
                 {
                     aSdk.fBorrarAsociacion(asociacion.CargoConceptoCodigo, asociacion.CargoDocumentoSerie, asociacion.CargoDocumentoFolio,asociacion.AbonoConceptoCodigo, asociacion.AbonoDocumentoSerie, asociacion.AbonoDocumentoFolio);
                 }
-                catch
+                catch (Exception lEx)
                 {
+                    Log.Error(lEx);
                 }
             }
 
@@ -212,8 +213,9 @@ namespace DalriRen
             {
                 aSdk.fBorraDocumento(aDocumentoAbonoId);
             }
-            catch
+            catch (Exception lEx)
             {
+                Log.Error(lEx);
             }
         }
 
@@ -341,8 +343,7 @@ namespace DalriRen
                 //No hay registros
                 if (lResultsDT == null || lResultsDT.Rows.Count == 0)
                 {
-                    Log.Error("La moneda " + currencyName + " No se encuentra registrada en el sistema comercial");
-                    return currency;
+                    throw new Exception("La moneda " + currencyName + " No se encuentra registrada en el sistema comercial");
                 }
                 DataRow lResultRow = lResultsDT.Rows[0];
                 currency = int.Parse(lResultRow["CIDMONEDA"].ToString());
@@ -351,7 +352,7 @@ namespace DalriRen
             catch (Exception)
             {
                 Log.Error("La moneda " + currencyName + " No se encuentra registrada en el sistema comercial");
-                return currency;
+                throw;
             }
         }
     }

@@ -46,7 +46,7 @@ namespace ComLib {
 
         public static string fGetDirectorioBinariosComercial() {
             var r = "";
-            r = (Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Computación en Acción, SA CV\CONTPAQ I COMERCIAL", "DIRECTORIODATOS", string.Empty)).ToString();
+            r = Convert.ToString(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Computación en Acción, SA CV\CONTPAQ I COMERCIAL", "DIRECTORIODATOS", string.Empty));
             if (r.Length == 0) {
                 throw (new Exception("El directorio de binarios de BriteVex COMERCIAL es obligatorio."));
             }
@@ -55,7 +55,7 @@ namespace ComLib {
 
         public static string fGetDirectorioFormatosDigitales() {
             var r = "";
-            r = (Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Computación en Acción, SA CV\CONTPAQ I Formatos Digitales", "DIRECTORIODATOS", string.Empty)).ToString();
+            r = Convert.ToString(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Computación en Acción, SA CV\CONTPAQ I Formatos Digitales", "DIRECTORIODATOS", string.Empty));
             if (r.Length == 0) {
                 throw (new Exception("El directorio de Formatos Digitales de BriteVex COMERCIAL es obligatorio."));
             }

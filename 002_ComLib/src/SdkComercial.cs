@@ -62,11 +62,13 @@ namespace ComLib
         public void fCierraEmpresa()
         {
             if (this.HayEmpresaAbierta) Admin.fCierraEmpresa();
+            this.HayEmpresaAbierta = false;
         }
 
         public void fTerminaSdk()
         {
             if (this.HaySesionIniciada) Admin.fTerminaSdk();
+            this.HaySesionIniciada = false;
         }
 
         public void fAltaUnidad(DataTable aUnidades)
@@ -86,7 +88,7 @@ namespace ComLib
             {
                 string lMsg = string.Format("unidad de medida {0} de {1} codigo {2}", ++lCount, aUnidades.Rows.Count, lUnidad["uni_cod"]);
                 Log.Trace(lMsg);
-                ReportProgress(lCount / aUnidades.Rows.Count, lMsg);
+                ReportProgress(lCount * 100 / aUnidades.Rows.Count, lMsg);
                 if (CancellationPending())
                 {
                     break;
@@ -131,6 +133,7 @@ namespace ComLib
 
             DataSet lSchema = new DataSet();
             lSchema.ReadXmlSchema(lSchemaStream);
+            lSchemaStream.Close();
             lSchema.ReadXml(new StringReader(aXUnidades.ToString()));
             DataTable lUnidades = lSchema.Tables["UnidadesMedida"];
             fAltaUnidad(lUnidades);
@@ -184,7 +187,7 @@ namespace ComLib
             {
                 string lMsg = string.Format("almacen {0} de {1} codigo {2}", ++lCount, aAlmacenes.Rows.Count, lAlmacen["alm_cod"]);
                 Log.Trace(lMsg);
-                ReportProgress(lCount / aAlmacenes.Rows.Count, lMsg);
+                ReportProgress(lCount * 100 / aAlmacenes.Rows.Count, lMsg);
                 if (CancellationPending())
                 {
                     break;
@@ -229,6 +232,7 @@ namespace ComLib
 
             DataSet lSchema = new DataSet();
             lSchema.ReadXmlSchema(lSchemaStream);
+            lSchemaStream.Close();
             lSchema.ReadXml(new StringReader(aXAlmacenes.ToString()));
             DataTable lAlmacenes = lSchema.Tables["Almacenes"];
             fAltaAlmacen(lAlmacenes);
@@ -323,7 +327,7 @@ namespace ComLib
             {
                 string lMsg = string.Format("producto {0} de {1} codigo {2}", ++lCount, aProductos.Rows.Count, lProducto["pro_cod"]);
                 Log.Trace(lMsg);
-                ReportProgress(lCount / aProductos.Rows.Count, lMsg);
+                ReportProgress(lCount * 100 / aProductos.Rows.Count, lMsg);
                 if (CancellationPending())
                 {
                     break;
@@ -368,6 +372,7 @@ namespace ComLib
 
             DataSet lSchema = new DataSet();
             lSchema.ReadXmlSchema(lSchemaStream);
+            lSchemaStream.Close();
             lSchema.ReadXml(new StringReader(aXProductos.ToString()));
             DataTable lProductos = lSchema.Tables["Productos"];
 
@@ -464,7 +469,7 @@ namespace ComLib
             {
                 string lMsg = string.Format("agente {0} de {1} codigo {2}", ++lCount, aAgentes.Rows.Count, lAgente["age_cod"]);
                 Log.Trace(lMsg);
-                ReportProgress(lCount / aAgentes.Rows.Count, lMsg);
+                ReportProgress(lCount * 100 / aAgentes.Rows.Count, lMsg);
                 if (CancellationPending())
                 {
                     break;
@@ -509,6 +514,7 @@ namespace ComLib
 
             DataSet lSchema = new DataSet();
             lSchema.ReadXmlSchema(lSchemaStream);
+            lSchemaStream.Close();
             lSchema.ReadXml(new StringReader(aXAgentes.ToString()));
             DataTable lAgentes = lSchema.Tables["Agentes"];
             fAltaAgentes(lAgentes);
@@ -573,7 +579,7 @@ namespace ComLib
             {
                 string lMsg = string.Format("cliente {0} de {1} codigo {2}", ++lCount, aClientes.Rows.Count, lCliente["cte_cod"]);
                 Log.Trace(lMsg);
-                ReportProgress(lCount / aClientes.Rows.Count, lMsg);
+                ReportProgress(lCount * 100 / aClientes.Rows.Count, lMsg);
                 if (CancellationPending())
                 {
                     break;
@@ -642,6 +648,7 @@ namespace ComLib
 
             DataSet lSchema = new DataSet();
             lSchema.ReadXmlSchema(lSchemaStream);
+            lSchemaStream.Close();
             lSchema.ReadXml(new StringReader(aXClientes.ToString()));
             DataTable lClientes = lSchema.Tables["Clientes"];
             fAltaCteProv(lClientes);
@@ -878,7 +885,7 @@ namespace ComLib
 
                 string lMsg = string.Format("documento {0} de {1} key {2}", ++lDoctoCount, lDoctos.Count(), lDocKey);
                 Log.Trace(lMsg);
-                ReportProgress(lDoctoCount / lDoctos.Count(), lMsg);
+                ReportProgress(lDoctoCount * 100 / lDoctos.Count(), lMsg);
                 onAltaDocumentoBefore(new SdkComercialArgs(aDocumentos, lDocKey));
                 if (CancellationPending())
                 {
@@ -938,7 +945,21 @@ namespace ComLib
                 }
                 else
                 {
-                    fAltaMovimientoCargoAbonoRow(lDocIde, lMovDoctoRows.First());
+                    try
+                    {
+                        fAltaMovimientoCargoAbonoRow(lDocIde, lMovDoctoRows.First());
+                    }
+                    catch (Exception lException)
+                    {
+                        try
+                        {
+                            Admin.fBorraDocumento();
+                        }
+                        catch { }
+                        Log.Error("documento {0} mensaje {1} trazado {2}", lDocKey, lException.Message, lException.StackTrace);
+                        onAltaDocumentoError(new SdkComercialArgs(aDocumentos, lDocKey, lException));
+                        continue;
+                    }
                 }
 
                 try
@@ -1008,6 +1029,7 @@ namespace ComLib
 
             DataSet lSchema = new DataSet();
             lSchema.ReadXmlSchema(lSchemaStream);
+            lSchemaStream.Close();
             lSchema.ReadXml(new StringReader(aXDocumentos.ToString()));
             DataTable lDocumentos = lSchema.Tables["Documentos"];
             fAltaDocumento(lDocumentos, aEsCargoAbono);
@@ -1325,6 +1347,7 @@ namespace ComLib
                 Admin.fCancelarModificacionDocumento();
                 Log.Trace("Ocurrió un error al intentar editar el documento");
                 Log.Error("Aviso: {0}", lException.Message);
+                throw;
             }
         }
 
@@ -1371,9 +1394,9 @@ namespace ComLib
 
             var lDoctos = from row in aDocumentos.AsEnumerable() group row by new { Id = row.Field<string>("doc_key") } into g select g.First();
 
+            int lDoctoCount = 0;
             foreach (var lDoctoRow in lDoctos)
             {
-                int lDoctoCount = 0;
                 string lDocKey = lDoctoRow["doc_key"].ToString();
                 var lDoctoMovRows = from row in aDocumentos.AsEnumerable().Where(s => s.Field<string>("doc_key") == lDocKey) select row;
 
@@ -1386,7 +1409,7 @@ namespace ComLib
                 {
                     string lMsg = string.Format("salda documento {0} de {1} key {2}", ++lDoctoCount, lDoctos.Count(), lDocKey);
                     Log.Trace(lMsg);
-                    ReportProgress(lDoctoCount / lDoctos.Count(), lMsg);
+                    ReportProgress(lDoctoCount * 100 / lDoctos.Count(), lMsg);
                     onSaldarDocumentoBefore(new SdkComercialArgs(aDocumentos, lDocKey));
                     try
                     {
@@ -1497,6 +1520,7 @@ namespace ComLib
 
             DataSet lSchema = new DataSet();
             lSchema.ReadXmlSchema(lSchemaStream);
+            lSchemaStream.Close();
             lSchema.ReadXml(new StringReader(aXDocumentos.ToString()));
 
             DataTable lDocumentos = lSchema.Tables["Documentos"];

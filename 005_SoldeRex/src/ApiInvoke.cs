@@ -82,11 +82,11 @@ namespace SoldeRex
 
             if (WELDEVO_SYNC_URL.EndsWith("/"))
             {
-                vUrlWithPrefix = string.IsNullOrEmpty(WELDEVO_PREFIX_URL) ? string.Empty : WELDEVO_PREFIX_URL + urlApiEndpoint;
+                vUrlWithPrefix = string.IsNullOrEmpty(WELDEVO_PREFIX_URL) ? urlApiEndpoint.TrimStart('/') : WELDEVO_PREFIX_URL + urlApiEndpoint;
             }
             else
             {
-                vUrlWithPrefix = string.IsNullOrEmpty(WELDEVO_PREFIX_URL) ? string.Empty : "/" + WELDEVO_PREFIX_URL + urlApiEndpoint;
+                vUrlWithPrefix = string.IsNullOrEmpty(WELDEVO_PREFIX_URL) ? urlApiEndpoint : "/" + WELDEVO_PREFIX_URL + urlApiEndpoint;
             }
 
             return vUrlWithPrefix;

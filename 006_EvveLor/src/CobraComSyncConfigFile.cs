@@ -35,7 +35,12 @@ namespace EvveLor
 
         public static void Save()
         {
-            WeldevoEmpresasConfigFile.GetConfigDocument().Save(Const.WeldevoSyncEmpresasPath);
+            XDocument xml = new XDocument(WeldevoEmpresasConfigFile.GetConfigDocument());
+            XElement xmlApp = xml.Element("CobraSync").Element("AppSettings");
+            string comercial_password = xmlApp.Element("Comercial").Attribute("password").Value;
+            xmlApp.Element("Comercial").Attribute("password").Value = !string.IsNullOrEmpty(comercial_password) ? comercial_password.EncryptAES() : comercial_password;
+            xmlApp.Element("SqlServer").Attribute("password").Value = xmlApp.Element("SqlServer").Attribute("password").Value.EncryptAES();
+            xml.Save(Const.WeldevoSyncEmpresasPath);
         }
 
         public static bool Content(int aEmpresaId)
@@ -55,14 +60,14 @@ namespace EvveLor
             XElement xmlAppSettings = GetConfigDocument().Element("CobraSync").Element("AppSettings"); 
             xmlAppSettings.Element("SqlServer").Attribute("servidor").Value = aSqlServer;
             xmlAppSettings.Element("SqlServer").Attribute("usuario").Value = aSqlUser;
-            xmlAppSettings.Element("SqlServer").Attribute("password").Value = aSqlPassword.EncryptAES();
+            xmlAppSettings.Element("SqlServer").Attribute("password").Value = aSqlPassword;
         }
 
         public static void SetComercialConnection(string aUsuario, string aPassword)
         {
             XElement xmlAppSettings = GetConfigDocument().Element("CobraSync").Element("AppSettings");
             xmlAppSettings.Element("Comercial").Attribute("usuario").Value = aUsuario;
-            xmlAppSettings.Element("Comercial").Attribute("password").Value =  !string.IsNullOrEmpty(aPassword) ? aPassword.EncryptAES() : aPassword;
+            xmlAppSettings.Element("Comercial").Attribute("password").Value = aPassword;
         }
 
         public static void SetTarea(string aSincronizarCadaMinutos)
@@ -135,6 +140,7 @@ namespace EvveLor
             {
                 if (File.Exists(Const.WeldevoSyncEmpresasPath))
                 {
+                    File.Delete(Const.WeldevoSyncEmpresasPath.Replace("CobraSyncEmpresas", "CobraSyncEmpresas_old"));
                     File.Move(Const.WeldevoSyncEmpresasPath, Const.WeldevoSyncEmpresasPath.Replace("CobraSyncEmpresas", "CobraSyncEmpresas_old"));
                     return Load();
                 }

@@ -201,8 +201,8 @@ namespace EvveLor
                 foreach (DataRow row in mSqlDataSources.Rows)
                 {
                     // Entries take the form server\instance; for example, SRV01 and SQLEXPRESS
-                    // give SRV01\SQLEXPRESS.
-                    cbx001SQLServer.Items.Add(row["ServerName"].ToString() + "\\" + row["InstanceName"].ToString());
+                    // give SRV01\SQLEXPRESS, and a default instance with no name gives SRV01.
+                    cbx001SQLServer.Items.Add(row["ServerName"].ToString() + (string.IsNullOrEmpty(row["InstanceName"].ToString()) ? "" : "\\" + row["InstanceName"].ToString()));
                 }
             }
             // The saved server is put in the editable text, so a previous configuration reappears
@@ -261,10 +261,10 @@ namespace EvveLor
             cbx003SincronizarCada.DisplayMember = "Value";
             cbx003SincronizarCada.ValueMember = "Key";
             cbx003SincronizarCada.DataSource = new BindingSource(list, null);
-            cbx003SincronizarCada.SelectedValue = WeldevoEmpresasConfigFile.GetConfigDocument().Element("CobraSync")
+            cbx003SincronizarCada.SelectedIndex = cbx003SincronizarCada.FindStringExact(WeldevoEmpresasConfigFile.GetConfigDocument().Element("CobraSync")
                                                     .Element("AppSettings")
-                                                    .Element("SincronizarCadaMinutos").Value;
-            cbx003SincronizarCada.SelectedIndex = 0;
+                                                    .Element("SincronizarCadaMinutos").Value);
+            if (cbx003SincronizarCada.SelectedIndex < 0) cbx003SincronizarCada.SelectedIndex = 0;
             // An existing scheduled task disables the service option, so the two sync methods are
             // not both installed.
             using (TaskService ts = new TaskService())
@@ -275,17 +275,19 @@ namespace EvveLor
                     lblEjecucionExe.Text = "Para instalar el servicio de windows, elimine la tarea programada";
                 }
             }
-            // The task method is the default choice; the service check below may then disable it.
+            // The task method is the default choice; the service check below may then disable it
+            // and choose the service.
             rbTareaWindows.Checked = true;
 
             	
-            // Any service whose name contains the constant counts as installed and disables the
-            // task option.
+            // Any service whose name contains the constant counts as installed, is chosen and
+            // disables the task option.
             ServiceController service = ServiceController.GetServices()
                                                     .Where(s => s.ServiceName.Contains(COBRAASYNC_SERVICE_NAME))
                                                     .FirstOrDefault();
             if (service != null)
             {
+                rbServicioWindows.Checked = true;
                 rbTareaWindows.Enabled = false;
                 lblEjecucionExe.Text = "Para instalar la tarea, elimine el servicio de windows";
             }
@@ -395,13 +397,14 @@ namespace EvveLor
         }
 
         /// <summary>
-        /// Same check and warning as the install method, but passing --uninstall.
+        /// Same check and warning as the install method, but passing --uninstall and waiting for
+        /// it to exit, so an install launched next does not run alongside it.
         /// </summary>
         private void CobraSyncServiceUninstall()
         {
             if (File.Exists(Comun.Const.ApplicationFolder + @"\ServicioBriteVexCobraSync.exe"))
             {
-                Process.Start(Comun.Const.ApplicationFolder + @"\ServicioBriteVexCobraSync.exe", @"--uninstall");
+                Process.Start(Comun.Const.ApplicationFolder + @"\ServicioBriteVexCobraSync.exe", @"--uninstall").WaitForExit();
             }
             else
             {

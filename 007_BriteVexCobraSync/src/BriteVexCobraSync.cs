@@ -141,8 +141,8 @@ namespace BriteVexCobraSync
 
             EventosCobraSync.WriteEntry("Ejecutando(" + assemblyFullName + "): " + folder + "CobraComSync.exe");
             // Process.Start returns without waiting for the program to finish, so a long run can
-            // still be going when the next tick launches another.
-            Process.Start(folder + "CobraComSync.exe");
+            // still be going when the next tick launches another; only the handle is released.
+            using (Process.Start(folder + "CobraComSync.exe")) { }
         }
 
         protected override void OnStart(string[] args)

@@ -3,7 +3,7 @@
  * when started by the service control manager, runs it. Installing reinstalls over any existing
  * registration and then starts the service. Uninstalling stops a running instance before removing
  * it. Both paths use ManagedInstallerClass, which finds ProjectInstaller in this assembly. Any
- * exception ends the program with no output.
+ * exception is written to the error output and ends the program with exit code 1.
  */
 using System;
 using System.Configuration.Install;
@@ -86,8 +86,10 @@ namespace BriteVexCobraSync
                     ServiceBase.Run(new ServiceBase[] { new BriteVexCobraSync() });
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.Error.WriteLine(ex.Message);
+                Environment.ExitCode = 1;
             }
         }
     }

@@ -195,7 +195,7 @@ if __name__ == "__main__":
     parser.add_argument("--client-id", default="cobrasync-client")
     parser.add_argument("--client-secret", default="cobrasync-secret")
     a = parser.parse_args()
-    DATA, PREFIX, CLIENT_ID, CLIENT_SECRET = a.data, "/" + a.prefix, a.client_id, a.client_secret
+    DATA, PREFIX, CLIENT_ID, CLIENT_SECRET = a.data, ("/" + a.prefix).rstrip("/"), a.client_id, a.client_secret
     os.makedirs(DATA, exist_ok=True)
     server = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
     print("cobra_api on 127.0.0.1:%d, data in %s" % (a.port, DATA), flush=True)

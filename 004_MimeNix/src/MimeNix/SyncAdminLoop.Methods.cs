@@ -93,6 +93,7 @@ namespace MimeNix
                     catch (Exception ex)
                     {
                         Log.Error(ex);
+                        WeldevoUploadWorkers.Remove(syncData);
                     }
                 }
                 else
