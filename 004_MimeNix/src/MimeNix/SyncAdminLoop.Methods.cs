@@ -93,7 +93,8 @@ namespace MimeNix
                     catch (Exception ex)
                     {
                         Log.Error(ex);
-                        WeldevoUploadWorkers.Remove(syncData);
+                        //una primera carga incompleta no se compromete
+                        if (syncType == TWeldevoSyncType.SyncIntialFromCommit) WeldevoUploadWorkers.Remove(syncData);
                     }
                 }
                 else
