@@ -160,8 +160,8 @@ namespace MimeNix
                         DalriRen.SyncPaymentsDelete.Run(workData);
                         DalriRen.SyncPaymentsEdited.Run(workData);
                         //empresa que cuente con una primera carga de timbrado que
-                        SyncPaymentsSing.Run(workData);
-                        DalriRen.SyncPaymentsSingCancel.Run(workData);
+                        SyncPaymentsSign.Run(workData);
+                        DalriRen.SyncPaymentsSignCancel.Run(workData);
                         DalriRen.SyncArchivos.Run(workData);
                     }
                     catch (Exception ex)

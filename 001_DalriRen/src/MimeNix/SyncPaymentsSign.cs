@@ -4,7 +4,7 @@ using System.Xml.Linq;
 
 namespace MimeNix
 {
-    public static class SyncPaymentsSing
+    public static class SyncPaymentsSign
     {
         /// <summary>
         /// Obtiene los pagos por timbrar, los emite y notifica el resultado de cada uno.
@@ -56,35 +56,35 @@ namespace MimeNix
                     if (lTablePolizas == null ||
                         lTablePolizas.Rows.Count == 0)
                     {
-                        WeldevoPaymenSignError(new Exception("Documento ID no encontrado o no es pago del cliente."),
+                        WeldevoPaymentSignError(new Exception("Documento ID no encontrado o no es pago del cliente."),
                                                 lDocumentoId);
                         continue;
                     }
                     // Verificar si documento esta bloqueado
                     if (lComercialSdk.fDocumentoBloqueado(Convert.ToInt32(lDocumentoId)))
                     {
-                        WeldevoPaymenSignError(new Exception("Documento de pago está bloqueado por otro usuario."), lDocumentoId);
+                        WeldevoPaymentSignError(new Exception("Documento de pago está bloqueado por otro usuario."), lDocumentoId);
                         continue;
                     }
                     System.Data.DataRow lComercialDoc = lTablePolizas.Rows[0];
                     if (lComercialDoc["CESCFD"].ToString() != "1")
                     {
-                        WeldevoPaymenSignError(new Exception("Concepto de pago no habilitado como CFDI."), lDocumentoId);
+                        WeldevoPaymentSignError(new Exception("Concepto de pago no habilitado como CFDI."), lDocumentoId);
                         continue;
                     }
                     if (lComercialDoc["CCANCELADO"].ToString() == "1")
                     {
-                        WeldevoPaymenSignError(new Exception("Documento está cancelado, no pude emitirse."), lDocumentoId);
+                        WeldevoPaymentSignError(new Exception("Documento está cancelado, no pude emitirse."), lDocumentoId);
                         continue;
                     }
                     if (lComercialDoc["CIDDOCTO"].ToString() == "0")
                     {
-                        WeldevoPaymenSignError(new Exception("Documento no tiene asignado registro fiscal."), lDocumentoId);
+                        WeldevoPaymentSignError(new Exception("Documento no tiene asignado registro fiscal."), lDocumentoId);
                         continue;
                     }
                     if (lComercialDoc["CESTADO"].ToString() == "3")
                     {
-                        WeldevoPaymenSignError(new Exception("Documento está cancelado, no pude emitirse."), lDocumentoId);
+                        WeldevoPaymentSignError(new Exception("Documento está cancelado, no pude emitirse."), lDocumentoId);
                         continue;
                     }
                     // Llave del documento de pago exacto
@@ -142,7 +142,7 @@ namespace MimeNix
                 {
                     if (!ex0.Data.Contains("EmpresaRuta"))
                         ex0.Data.Add("EmpresaRuta", EmpresaRuta);
-                    WeldevoPaymenSignError(ex0, lPagoNodeSend.Element("DocumentoId").Value);
+                    WeldevoPaymentSignError(ex0, lPagoNodeSend.Element("DocumentoId").Value);
                     Comun.Log.Error(ex0);
                 }
             }
@@ -150,7 +150,7 @@ namespace MimeNix
         }
 
 
-        private static void WeldevoPaymenSignError(System.Exception aException, System.String aDocumentoId)
+        private static void WeldevoPaymentSignError(System.Exception aException, System.String aDocumentoId)
         {
             if (!aException.Data.Contains("EmpresaRuta"))
                 aException.Data.Add("EmpresaRuta", EmpresaRuta);

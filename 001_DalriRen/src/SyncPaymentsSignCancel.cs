@@ -7,7 +7,7 @@ using Comun;
 using ComLib;
 namespace DalriRen
 {
-    public static class SyncPaymentsSingCancel
+    public static class SyncPaymentsSignCancel
     {
         static string EmpresaRuta ;
         static string EmpresaRFC ;
@@ -62,28 +62,28 @@ namespace DalriRen
 
                     if (dtInvoice == null || dtInvoice.Rows.Count == 0)
                     {
-                        WeldevoPaymenSignCancelError(new Exception("Documento ID no encontrado o no es pago del cliente."), DocumentoId);
+                        WeldevoPaymentSignCancelError(new Exception("Documento ID no encontrado o no es pago del cliente."), DocumentoId);
                         continue;
                     }
                     if (g.fDocumentoBloqueado(Convert.ToInt32(DocumentoId)))
                     {
-                        WeldevoPaymenSignCancelError(new Exception("Documento de abono esta bloqueado por otro usuario."), DocumentoId);
+                        WeldevoPaymentSignCancelError(new Exception("Documento de abono esta bloqueado por otro usuario."), DocumentoId);
                         continue;
                     }
                     DataRow DRrowace = dtInvoice.Rows[0];
                     if (DRrowace["CESCFD"].ToString() != "1")
                     {
-                        WeldevoPaymenSignCancelError(new Exception("Concepto de pago no habilitado como CFDi."), DocumentoId);
+                        WeldevoPaymentSignCancelError(new Exception("Concepto de pago no habilitado como CFDi."), DocumentoId);
                         continue;
                     }
                     if (DRrowace["CIDDOCTO"].ToString() == "0")
                     {
-                        WeldevoPaymenSignCancelError(new Exception("Documento no tiene asignado registro fiscal."), DocumentoId);
+                        WeldevoPaymentSignCancelError(new Exception("Documento no tiene asignado registro fiscal."), DocumentoId);
                         continue;
                     }
                     if (DRrowace["CESTADO"].ToString() != "2")
                     {
-                        WeldevoPaymenSignCancelError(new Exception("Documento debe estar emitido para poder cancelarse."), DocumentoId);
+                        WeldevoPaymentSignCancelError(new Exception("Documento debe estar emitido para poder cancelarse."), DocumentoId);
                         continue;
                     }
 
@@ -131,7 +131,7 @@ namespace DalriRen
                 catch (Exception ex)
                 {
                     if (!ex.Data.Contains("EmpresaRuta")) ex.Data.Add("EmpresaRuta", EmpresaRuta);
-                    WeldevoPaymenSignCancelError(ex, xml.Element("DocumentoId").Value);
+                    WeldevoPaymentSignCancelError(ex, xml.Element("DocumentoId").Value);
                     Log.Error(ex);
                 }
             }
@@ -139,7 +139,7 @@ namespace DalriRen
             
         }
 
-        private static void WeldevoPaymenSignCancelError(Exception aException, string aDocumentoId)
+        private static void WeldevoPaymentSignCancelError(Exception aException, string aDocumentoId)
         {
             if (!aException.Data.Contains("EmpresaRuta")) aException.Data.Add("EmpresaRuta", EmpresaRuta);
             Log.Error(aException);
