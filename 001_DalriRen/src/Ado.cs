@@ -15,10 +15,10 @@ namespace DalriRen
                 lConn.Open();
                 aCommand.CommandTimeout = 0;
                 aCommand.Connection = lConn;
-                using (System.Data.SqlClient.SqlDataAdapter lSqlDatAdp2 = new System.Data.SqlClient.SqlDataAdapter(aCommand))
+                using (System.Data.SqlClient.SqlDataAdapter lSqlDatAdp = new System.Data.SqlClient.SqlDataAdapter(aCommand))
                 {
                     lTable = new System.Data.DataTable();
-                    lSqlDatAdp2.Fill(lTable);
+                    lSqlDatAdp.Fill(lTable);
                     if (lTable == null ||
                         lTable.Rows.Count == 0)
                         lTable = null;

@@ -79,9 +79,9 @@ namespace DalriRen
 
                     //HASH GENERATION
                     String lNewHash = string.Empty;
-                    using (MD5 lMD5Hasher2 = MD5.Create())
+                    using (MD5 lMD5Hasher = MD5.Create())
                     {
-                        lNewHash = Comun.HashExtensions.GetMd5Hash(lMD5Hasher2, lDocEl.ToString(SaveOptions.DisableFormatting));
+                        lNewHash = Comun.HashExtensions.GetMd5Hash(lMD5Hasher, lDocEl.ToString(SaveOptions.DisableFormatting));
 
                         if (lSyncType == TWeldevoSyncType.Force)
                         {

@@ -21,7 +21,7 @@ namespace DalriRen
             EmpresaRuta = p_args[0] as string;
             EmpresaRFC = p_args[1] as string;
             EmpresaLicense = p_args[2] as string;
-            ComLib.SdkComercial g = p_args[3] as ComLib.SdkComercial;
+            ComLib.SdkComercial sdk = p_args[3] as ComLib.SdkComercial;
             CertificadoContrasena = p_args[4] as string;
             bool LogDetallado = (bool)p_args[7];
             string EmpresaAlias = SyncAdmin.ComercialPathToAlias(EmpresaRuta);
@@ -58,36 +58,36 @@ namespace DalriRen
                     q.CommandText = strQuery;
                     q.Parameters.AddWithValue("@ABO_IDE", DocumentoId);
 
-                    DataTable dtInvoice = Ado.ExecuteQuery(q);
+                    DataTable dtPago = Ado.ExecuteQuery(q);
 
-                    if (dtInvoice == null || dtInvoice.Rows.Count == 0)
+                    if (dtPago == null || dtPago.Rows.Count == 0)
                     {
                         WeldevoPaymentSignCancelError(new Exception("Documento ID no encontrado o no es pago del cliente."), DocumentoId);
                         continue;
                     }
-                    if (g.fDocumentoBloqueado(Convert.ToInt32(DocumentoId)))
+                    if (sdk.fDocumentoBloqueado(Convert.ToInt32(DocumentoId)))
                     {
                         WeldevoPaymentSignCancelError(new Exception("Documento de abono esta bloqueado por otro usuario."), DocumentoId);
                         continue;
                     }
-                    DataRow DRrowace = dtInvoice.Rows[0];
-                    if (DRrowace["CESCFD"].ToString() != "1")
+                    DataRow drPago = dtPago.Rows[0];
+                    if (drPago["CESCFD"].ToString() != "1")
                     {
                         WeldevoPaymentSignCancelError(new Exception("Concepto de pago no habilitado como CFDi."), DocumentoId);
                         continue;
                     }
-                    if (DRrowace["CIDDOCTO"].ToString() == "0")
+                    if (drPago["CIDDOCTO"].ToString() == "0")
                     {
                         WeldevoPaymentSignCancelError(new Exception("Documento no tiene asignado registro fiscal."), DocumentoId);
                         continue;
                     }
-                    if (DRrowace["CESTADO"].ToString() != "2")
+                    if (drPago["CESTADO"].ToString() != "2")
                     {
                         WeldevoPaymentSignCancelError(new Exception("Documento debe estar emitido para poder cancelarse."), DocumentoId);
                         continue;
                     }
 
-                    g.fCancelaDocumento(DocumentoId, MotivoCancelacion, UUIDReemplazo, CertificadoContrasena);
+                    sdk.fCancelaDocumento(DocumentoId, MotivoCancelacion, UUIDReemplazo, CertificadoContrasena);
 
                     string ConceptoCodigo = xml.Element("ConceptoCodigo").Value;
                     string DocumentoSerie = xml.Element("DocumentoSerie").Value;

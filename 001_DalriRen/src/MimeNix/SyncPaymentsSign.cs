@@ -13,13 +13,13 @@ namespace MimeNix
         public static void Run(System.Object args = null)
         {
             // Procesar parametros del evento
-            System.Object[] paresEvento = args as System.Object[];
-            EmpresaRuta = paresEvento[0] as System.String;
-            EmpresaRFC = paresEvento[1] as System.String;
-            EmpresaLicense = paresEvento[2] as System.String;
-            ComLib.SdkComercial lComercialSdk = paresEvento[3] as ComLib.SdkComercial;
-            SelloPassword = paresEvento[4] as string;
-            System.Boolean lEnPruebas = (System.Boolean)paresEvento[7];
+            System.Object[] parametrosEvento = args as System.Object[];
+            EmpresaRuta = parametrosEvento[0] as System.String;
+            EmpresaRFC = parametrosEvento[1] as System.String;
+            EmpresaLicense = parametrosEvento[2] as System.String;
+            ComLib.SdkComercial lComercialSdk = parametrosEvento[3] as ComLib.SdkComercial;
+            SelloPassword = parametrosEvento[4] as string;
+            System.Boolean lLogDetallado = (System.Boolean)parametrosEvento[7];
             System.String lDocumentAlias = DalriRen.SyncAdmin.ComercialPathToAlias(EmpresaRuta);
             System.Int32 lSuccessedSign = 0;
             try
@@ -52,9 +52,9 @@ namespace MimeNix
                     System.Data.SqlClient.SqlCommand lCommand = new System.Data.SqlClient.SqlCommand();
                     lCommand.CommandText = lDocumentCommand;
                     lCommand.Parameters.AddWithValue("@ABO_IDE", lDocumentoId);
-                    System.Data.DataTable lTablePolizas = DalriRen.Ado.ExecuteQuery(lCommand);
-                    if (lTablePolizas == null ||
-                        lTablePolizas.Rows.Count == 0)
+                    System.Data.DataTable lTablePago = DalriRen.Ado.ExecuteQuery(lCommand);
+                    if (lTablePago == null ||
+                        lTablePago.Rows.Count == 0)
                     {
                         WeldevoPaymentSignError(new Exception("Documento ID no encontrado o no es pago del cliente."),
                                                 lDocumentoId);
@@ -66,7 +66,7 @@ namespace MimeNix
                         WeldevoPaymentSignError(new Exception("Documento de pago está bloqueado por otro usuario."), lDocumentoId);
                         continue;
                     }
-                    System.Data.DataRow lComercialDoc = lTablePolizas.Rows[0];
+                    System.Data.DataRow lComercialDoc = lTablePago.Rows[0];
                     if (lComercialDoc["CESCFD"].ToString() != "1")
                     {
                         WeldevoPaymentSignError(new Exception("Concepto de pago no habilitado como CFDI."), lDocumentoId);
@@ -115,15 +115,15 @@ namespace MimeNix
                         if (lResponsePutXml.Element("PaymentsResponse").Element("Success").Value == "1")
                         {
                             lSuccessedSign++;
-                            if (lEnPruebas)
+                            if (lLogDetallado)
                                 Comun.Log.Info("Empresa [{0}] pago timbrado exitosamente id [{1}] en documento [{2} {3} {4}]", EmpresaRuta, lDocumentoId, lDocumentConceptCode, lDocumentSerie, lDocumentFolio);
                             // Actualizar estado de los fol_uid en comercial doc como timbrados API
                             String lCommandDocIdsUpdateSent = DalriRen.CommandTexts.FOLIOSFISCALES_UPDATE;
                             lCommandDocIdsUpdateSent = lCommandDocIdsUpdateSent.Replace("{emp_ali}", lDocumentAlias);
                             lCommandDocIdsUpdateSent = lCommandDocIdsUpdateSent.Replace("{doc_ids}", lDocumentoId);
-                            System.Data.SqlClient.SqlCommand lCommasdnd = new System.Data.SqlClient.SqlCommand(lCommandDocIdsUpdateSent);
-                            lCommasdnd.Parameters.AddWithValue("@FOL_VAL", 200);
-                            DalriRen.Ado.ExecuteCommand(lCommasdnd);
+                            System.Data.SqlClient.SqlCommand lCommandUpdateSent = new System.Data.SqlClient.SqlCommand(lCommandDocIdsUpdateSent);
+                            lCommandUpdateSent.Parameters.AddWithValue("@FOL_VAL", 200);
+                            DalriRen.Ado.ExecuteCommand(lCommandUpdateSent);
                         }
                         else
                         {
