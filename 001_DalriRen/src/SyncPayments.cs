@@ -68,7 +68,7 @@ namespace DalriRen
 						}
 						#endregion
 
-						DataTable vDtPago = GetPagoDataTable_original(vPagoElement);
+						DataTable vDtPago = GetPagoDataTable(vPagoElement);
 						WeldevoEvents.Initialize();
 						SdkComercial.fAltaDocumento(vDtPago, true);
 						if( WeldevoEvents.LastException != null )
@@ -206,7 +206,7 @@ namespace DalriRen
         }
 
 		#region pagos
-		private static DataTable GetPagoDataTable_original(XElement aPagoElement)
+		private static DataTable GetPagoDataTable(XElement aPagoElement)
 		{
 			#region código para recuperar la información de un documento
             DataTable vPago = new DataTable();

@@ -66,7 +66,7 @@ namespace DalriRen
                         }
                     }
 
-                    DataTable lPagoDT = GetPagoDataTable_original(lPago);
+                    DataTable lPagoDT = GetPagoDataTable(lPago);
                     DataTable lImpSaldarDT = AplicaPago(lPagoDT, lPago.Element("Abonos"));
                     int lDocumentoAbonoId = (int)lPagoDT.Rows[0]["doc_ide"];
 
@@ -219,7 +219,7 @@ namespace DalriRen
             }
         }
 
-        private static DataTable GetPagoDataTable_original(XElement aPagoElement)
+        private static DataTable GetPagoDataTable(XElement aPagoElement)
         {
             var lPagoDT = new DataTable();
             lPagoDT.Columns.Clear();
