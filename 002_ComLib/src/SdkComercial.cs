@@ -76,11 +76,11 @@ namespace ComLib
             Log.Trace("inicio alta unidades de medida.");
             ReportProgress(0, "inicio alta de unidades de medida.");
             onAltaUnidadInit(new SdkComercialArgs(aUnidades));
-            foreach (var lUnidad in aUnidades.Rows)
+            foreach (DataRow lUnidad in aUnidades.Rows)
             {
-                if (aUnidades.Columns.Contains("bit_tip")) ((System.Data.DataRow)lUnidad)["bit_tip"] = 0;
-                if (aUnidades.Columns.Contains("bit_des")) ((System.Data.DataRow)lUnidad)["bit_des"] = string.Empty;
-                if (aUnidades.Columns.Contains("uni_ide")) ((System.Data.DataRow)lUnidad)["uni_ide"] = 0;
+                if (aUnidades.Columns.Contains("bit_tip")) lUnidad["bit_tip"] = 0;
+                if (aUnidades.Columns.Contains("bit_des")) lUnidad["bit_des"] = string.Empty;
+                if (aUnidades.Columns.Contains("uni_ide")) lUnidad["uni_ide"] = 0;
             }
 
             int lCount = 0;
@@ -175,11 +175,11 @@ namespace ComLib
             Log.Trace("inicio alta almacenes.");
             ReportProgress(0, "inicio alta de almacenes.");
             onAltaAlmacenInit(new SdkComercialArgs(aAlmacenes));
-            foreach (var lAlmacen in aAlmacenes.Rows)
+            foreach (DataRow lAlmacen in aAlmacenes.Rows)
             {
-                if (aAlmacenes.Columns.Contains("bit_tip")) ((System.Data.DataRow)lAlmacen)["bit_tip"] = 0;
-                if (aAlmacenes.Columns.Contains("bit_des")) ((System.Data.DataRow)lAlmacen)["bit_des"] = string.Empty;
-                if (aAlmacenes.Columns.Contains("alm_ide")) ((System.Data.DataRow)lAlmacen)["alm_ide"] = 0;
+                if (aAlmacenes.Columns.Contains("bit_tip")) lAlmacen["bit_tip"] = 0;
+                if (aAlmacenes.Columns.Contains("bit_des")) lAlmacen["bit_des"] = string.Empty;
+                if (aAlmacenes.Columns.Contains("alm_ide")) lAlmacen["alm_ide"] = 0;
             }
 
             int lCount = 0;
@@ -315,11 +315,11 @@ namespace ComLib
             Log.Trace("inicio alta producto.");
             ReportProgress(0, "inicio alta de producto.");
             onAltaProductoInit(new SdkComercialArgs(aProductos));
-            foreach (var lProducto in aProductos.Rows)
+            foreach (DataRow lProducto in aProductos.Rows)
             {
-                if (aProductos.Columns.Contains("bit_tip")) ((System.Data.DataRow)lProducto)["bit_tip"] = 0;
-                if (aProductos.Columns.Contains("bit_des")) ((System.Data.DataRow)lProducto)["bit_des"] = string.Empty;
-                if (aProductos.Columns.Contains("pro_ide")) ((System.Data.DataRow)lProducto)["pro_ide"] = 0;
+                if (aProductos.Columns.Contains("bit_tip")) lProducto["bit_tip"] = 0;
+                if (aProductos.Columns.Contains("bit_des")) lProducto["bit_des"] = string.Empty;
+                if (aProductos.Columns.Contains("pro_ide")) lProducto["pro_ide"] = 0;
             }
 
             int lCount = 0;
@@ -457,11 +457,11 @@ namespace ComLib
             Log.Trace("inicio alta agente.");
             ReportProgress(0, "inicio alta de agente.");
             onAltaAgenteInit(new SdkComercialArgs(aAgentes));
-            foreach (var lAgente in aAgentes.Rows)
+            foreach (DataRow lAgente in aAgentes.Rows)
             {
-                if (aAgentes.Columns.Contains("bit_tip")) ((System.Data.DataRow)lAgente)["bit_tip"] = 0;
-                if (aAgentes.Columns.Contains("bit_des")) ((System.Data.DataRow)lAgente)["bit_des"] = string.Empty;
-                if (aAgentes.Columns.Contains("age_ide")) ((System.Data.DataRow)lAgente)["age_ide"] = 0;
+                if (aAgentes.Columns.Contains("bit_tip")) lAgente["bit_tip"] = 0;
+                if (aAgentes.Columns.Contains("bit_des")) lAgente["bit_des"] = string.Empty;
+                if (aAgentes.Columns.Contains("age_ide")) lAgente["age_ide"] = 0;
             }
 
             int lCount = 0;
@@ -567,11 +567,11 @@ namespace ComLib
             Log.Trace("inicio alta cliente.");
             ReportProgress(0, "inicio alta de cliente.");
             onAltaClienteInit(new SdkComercialArgs(aClientes));
-            foreach (var lCliente in aClientes.Rows)
+            foreach (DataRow lCliente in aClientes.Rows)
             {
-                if (aClientes.Columns.Contains("bit_tip")) ((System.Data.DataRow)lCliente)["bit_tip"] = 0;
-                if (aClientes.Columns.Contains("bit_des")) ((System.Data.DataRow)lCliente)["bit_des"] = string.Empty;
-                if (aClientes.Columns.Contains("cte_ide")) ((System.Data.DataRow)lCliente)["cte_ide"] = 0;
+                if (aClientes.Columns.Contains("bit_tip")) lCliente["bit_tip"] = 0;
+                if (aClientes.Columns.Contains("bit_des")) lCliente["bit_des"] = string.Empty;
+                if (aClientes.Columns.Contains("cte_ide")) lCliente["cte_ide"] = 0;
             }
 
             int lCount = 0;
@@ -853,11 +853,11 @@ namespace ComLib
             Log.Trace("inicio alta documentos.");
             ReportProgress(0, "inicio alta de documentos.");
             onAltaDocumentoInit(new SdkComercialArgs(aDocumentos));
-            foreach (var lDocto in aDocumentos.Rows)
+            foreach (DataRow lDocto in aDocumentos.Rows)
             {
-                if (aDocumentos.Columns.Contains("bit_tip")) ((System.Data.DataRow)lDocto)["bit_tip"] = 0;
-                if (aDocumentos.Columns.Contains("bit_des")) ((System.Data.DataRow)lDocto)["bit_des"] = string.Empty;
-                if (aDocumentos.Columns.Contains("cte_ide")) ((System.Data.DataRow)lDocto)["cte_ide"] = 0;
+                if (aDocumentos.Columns.Contains("bit_tip")) lDocto["bit_tip"] = 0;
+                if (aDocumentos.Columns.Contains("bit_des")) lDocto["bit_des"] = string.Empty;
+                if (aDocumentos.Columns.Contains("cte_ide")) lDocto["cte_ide"] = 0;
             }
 
             var lDoctos = from row in aDocumentos.AsEnumerable() group row by new { Id = row.Field<string>("doc_key") } into g select g.First();
@@ -1386,10 +1386,10 @@ namespace ComLib
             Log.Trace("inicio proceso de salda documentos.");
             ReportProgress(0, "inicio proceso de salda documentos.");
             onSaldarDocumentoInit(new SdkComercialArgs(aDocumentos));
-            foreach (var lDocto in aDocumentos.Rows)
+            foreach (DataRow lDocto in aDocumentos.Rows)
             {
-                if (aDocumentos.Columns.Contains("bit_tip")) ((System.Data.DataRow)lDocto)["bit_tip"] = 0;
-                if (aDocumentos.Columns.Contains("bit_des")) ((System.Data.DataRow)lDocto)["bit_des"] = string.Empty;
+                if (aDocumentos.Columns.Contains("bit_tip")) lDocto["bit_tip"] = 0;
+                if (aDocumentos.Columns.Contains("bit_des")) lDocto["bit_des"] = string.Empty;
             }
 
             var lDoctos = from row in aDocumentos.AsEnumerable() group row by new { Id = row.Field<string>("doc_key") } into g select g.First();
