@@ -405,7 +405,7 @@ namespace ComLib
             {
                 // Campos Obligatorios En El Alta
                 Admin.fSetDatoProducto("cCodigoProducto", aProducto["pro_cod"]);
-                if (aProducto.Table.Columns.Contains("pro_tip")) Admin.fSetDatoProducto("cTipoProducto", aProducto["pro_tip"]); else Admin.fSetDatoProducto("cTipoProducto", 3);
+                if (aProducto.Table.Columns.Contains("pro_tip")) Admin.fSetDatoProducto("cTipoProducto", aProducto["pro_tip"]); else Admin.fSetDatoProducto("cTipoProducto", (int)PRODUCTO_TIPO.SERVICIO);
                 Admin.fSetDatoProducto("cFechaAltaProducto", DateTime.Today.ToString("MM/dd/yyyy"));
                 Admin.fSetDatoProducto("cMetodoCosteo", "1");
                 Admin.fSetDatoProducto("cStatusProducto", 1);
@@ -414,14 +414,14 @@ namespace ComLib
                     Admin.fBuscaUnidad(aProducto["uni_des"]);
                     int lUnidadId = Admin.fLeeIntUnidad("cIdUnidad");
 
-                    Admin.fSetDatoProducto("cControlExistencia", 1);
+                    Admin.fSetDatoProducto("cControlExistencia", (int)PRODUCTO_CONTROL_EXISTENCIA.UNIDADES);
                     Admin.fSetDatoProducto("cIdUnidadBase", lUnidadId);
                     Admin.fSetDatoProducto("cIdUniCom", lUnidadId);
                     Admin.fSetDatoProducto("cIdUniVen", lUnidadId);
                 }
                 else
                 {
-                    Admin.fSetDatoProducto("cControlExistencia", 0);
+                    Admin.fSetDatoProducto("cControlExistencia", (int)PRODUCTO_CONTROL_EXISTENCIA.NINGUNO);
                 }
             }
             if (aProducto.Table.Columns.Contains("pro_ip1")) Admin.fSetDatoProducto("cImpuesto1", aProducto["pro_ip1"]);
@@ -546,7 +546,7 @@ namespace ComLib
             {
                 // Campos Obligatorios En El Alta
                 Admin.fSetDatoAgente("cCodigoAgente", aAgente["age_cod"]);
-                if (aAgente.Table.Columns.Contains("age_tip")) Admin.fSetDatoAgente("cTipoAgente", aAgente["age_tip"]); else Admin.fSetDatoAgente("cTipoAgente", 1);
+                if (aAgente.Table.Columns.Contains("age_tip")) Admin.fSetDatoAgente("cTipoAgente", aAgente["age_tip"]); else Admin.fSetDatoAgente("cTipoAgente", (int)AGENTE_TIPO.VENTA);
                 Admin.fSetDatoAgente("cFechaAltaAgente", DateTime.Today.ToString("MM/dd/yyyy"));
             }
             if (aAgente.Table.Columns.Contains("age_tx1")) Admin.fSetDatoAgente("cTextoExtra1", aAgente["age_tx1"]);
@@ -593,7 +593,7 @@ namespace ComLib
                     Log.Trace("cliente {0} registrado exitosamente.", lCliente["cte_cod"]);
                     onAltaClienteAfter(new SdkComercialArgs(aClientes, lCliente["cte_cod"]));
                     lIdClienteProveedor = Admin.fLeeStringCteProv("cIdClienteProveedor");
-                    lDirCat = (DIRECCION_TIPO_CATALOGO)(Admin.fLeeIntCteProv("cTipoCliente") == 3 ? 2 : 1);
+                    lDirCat = Admin.fLeeIntCteProv("cTipoCliente") == (int)CLIENTE_PROVEEDOR_TIPO.PROVEEDOR ? DIRECCION_TIPO_CATALOGO.PROVEEDOR : DIRECCION_TIPO_CATALOGO.CLIENTE;
                     if (aClientes.Columns.Contains("bit_tip")) lCliente["bit_tip"] = BITACORA_TIPO.EXITO;
                     if (aClientes.Columns.Contains("bit_des")) lCliente["bit_des"] = "registrado exitosamente";
                 }
@@ -684,7 +684,7 @@ namespace ComLib
                 Admin.fSetDatoCteProv("cCodigoCliente", aCteProv["cte_cod"]);
                 if (aCteProv.Table.Columns.Contains("cte_mon")) Admin.fSetDatoCteProv("cIdMoneda", aCteProv["cte_mon"]); else Admin.fSetDatoCteProv("cIdMoneda", "2");
                 Admin.fSetDatoCteProv("cIdMoneda2", "1");
-                if (aCteProv.Table.Columns.Contains("cte_tip")) Admin.fSetDatoCteProv("cTipoCliente", aCteProv["cte_tip"]); else Admin.fSetDatoCteProv("cTipoCliente", 1);
+                if (aCteProv.Table.Columns.Contains("cte_tip")) Admin.fSetDatoCteProv("cTipoCliente", aCteProv["cte_tip"]); else Admin.fSetDatoCteProv("cTipoCliente", (int)CLIENTE_PROVEEDOR_TIPO.CLIENTE);
                 Admin.fSetDatoCteProv("cEstatus", "1");
                 Admin.fSetDatoCteProv("cBanVent01", "1");
                 Admin.fSetDatoCteProv("cFechaAlta", DateTime.Today.ToString("MM/dd/yyyy"));
@@ -775,7 +775,7 @@ namespace ComLib
             string lCampoPrefijo = aDirTip == DIRECCION_TIPO.FISCAL ? "fis_" : "env_";
 
             lDireccion.cCodCteProv = aDocIde.ToString();
-            lDireccion.cTipoCatalogo = 3;
+            lDireccion.cTipoCatalogo = (int)DIRECCION_TIPO_CATALOGO.DOCUMENTO;
             lDireccion.cTipoDireccion = (int)aDirTip;
 
             if (string.IsNullOrEmpty(lDireccion.cNombreCalle) && aDireccionRow.Table.Columns.Contains(lCampoPrincipal))
@@ -1239,7 +1239,7 @@ namespace ComLib
             {
                 lDireccion = new tDireccion();
                 lDireccion.cCodCteProv = aDocIde.ToString();
-                lDireccion.cTipoCatalogo = 3;
+                lDireccion.cTipoCatalogo = (int)DIRECCION_TIPO_CATALOGO.DOCUMENTO;
                 lDireccion.cTipoDireccion = 0;
                 lDireccion.cNombreCalle = aDocumento.Table.Columns.Contains(lCampoPrefijo + "cal") ? aDocumento[lCampoPrefijo + "cal"].ToString() : string.Empty;
                 lDireccion.cNumeroExterior = aDocumento.Table.Columns.Contains(lCampoPrefijo + "nex") ? aDocumento[lCampoPrefijo + "nex"].ToString() : string.Empty;
@@ -1270,7 +1270,7 @@ namespace ComLib
                 {
                     lDireccion = new tDireccion();
                     lDireccion.cCodCteProv = aDocIde.ToString();
-                    lDireccion.cTipoCatalogo = 3;
+                    lDireccion.cTipoCatalogo = (int)DIRECCION_TIPO_CATALOGO.DOCUMENTO;
                     lDireccion.cTipoDireccion = (int)aDirTip;
                     lDireccion.cNombreCalle = Admin.fLeeStringDireccion("cNombreCalle");
                     lDireccion.cNumeroExterior = Admin.fLeeStringDireccion("cNumeroExterior");
