@@ -45,8 +45,7 @@ namespace ComLib {
         }
 
         public static string fGetDirectorioBinariosComercial() {
-            var r = "";
-            r = Convert.ToString(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Computación en Acción, SA CV\CONTPAQ I COMERCIAL", "DIRECTORIODATOS", string.Empty));
+            var r = Convert.ToString(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Computación en Acción, SA CV\CONTPAQ I COMERCIAL", "DIRECTORIODATOS", string.Empty));
             if (r.Length == 0) {
                 throw (new Exception("El directorio de binarios de BriteVex COMERCIAL es obligatorio."));
             }
@@ -54,8 +53,7 @@ namespace ComLib {
         }
 
         public static string fGetDirectorioFormatosDigitales() {
-            var r = "";
-            r = Convert.ToString(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Computación en Acción, SA CV\CONTPAQ I Formatos Digitales", "DIRECTORIODATOS", string.Empty));
+            var r = Convert.ToString(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Computación en Acción, SA CV\CONTPAQ I Formatos Digitales", "DIRECTORIODATOS", string.Empty));
             if (r.Length == 0) {
                 throw (new Exception("El directorio de Formatos Digitales de BriteVex COMERCIAL es obligatorio."));
             }
@@ -63,9 +61,7 @@ namespace ComLib {
         }
 
         public static string fGetDirectorioReportesServidor() {
-            var r = "";
-            r = Path.Combine(fGetDirectorioFormatosDigitales(), @"reportes_Servidor\COMERCIAL");
-            return r;
+            return Path.Combine(fGetDirectorioFormatosDigitales(), @"reportes_Servidor\COMERCIAL");
         }
 
         public static void fSetDirectoryComercial() {

@@ -1040,11 +1040,8 @@ namespace ComLib
             aDocIde = 0;
             //Campos Obligatorios En El Alta
             string lCptCod = aDocumento["cpt_cod"].ToString();
-            string lDocSer = string.Empty;
-            double lDocFol = 0;
-
-            lDocSer = aDocumento.Table.Columns.Contains("doc_ser") ? aDocumento["doc_ser"].ToString() : string.Empty;
-            lDocFol = aDocumento.Table.Columns.Contains("doc_fol") ? double.Parse(aDocumento["doc_fol"].ToString()) : 0;
+            string lDocSer = aDocumento.Table.Columns.Contains("doc_ser") ? aDocumento["doc_ser"].ToString() : string.Empty;
+            double lDocFol = aDocumento.Table.Columns.Contains("doc_fol") ? double.Parse(aDocumento["doc_fol"].ToString()) : 0;
             DateTime lDocFec = aDocumento.Table.Columns.Contains("doc_fec") ? DateTime.Parse(aDocumento["doc_fec"].ToString()) : DateTime.Today;
 
             if (lDocFol <= 0)

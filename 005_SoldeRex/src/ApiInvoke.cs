@@ -22,16 +22,16 @@ namespace SoldeRex
         private static string WELDEVO_SYNC_PRODUCTION_CLIENT_ID = string.Empty;
         private static string WELDEVO_SYNC_PRODUCTION_CLIENT_SECRET = string.Empty;
 
-        private static string WELDEVO_LOCATION { get { string vLocation = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\CobraComSync.exe"; return vLocation; } }
+        private static string WELDEVO_LOCATION { get { return System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\CobraComSync.exe"; } }
 
         /// <summary>
         /// Product Activos urls
         /// </summary>
         #region Product Actives urls
-        private static string WELDEVO_SYNC_URL { get { string vLocation = WELDEVO_LOCATION; System.Configuration.Configuration vConfig = ConfigurationManager.OpenExeConfiguration(vLocation); return vConfig.AppSettings.Settings["CobraSync_EnvirontmentUrl"].Value; } }
-        private static string WELDEVO_PREFIX_URL { get { string vLocation = WELDEVO_LOCATION; System.Configuration.Configuration vConfig = ConfigurationManager.OpenExeConfiguration(vLocation); return vConfig.AppSettings.Settings["CobraSync_PrefixUrl"].Value; } }
-        private static string WELDEVO_SYNC_CLIENT_ID { get { string vLocation = WELDEVO_LOCATION; System.Configuration.Configuration vConfig = ConfigurationManager.OpenExeConfiguration(vLocation); return vConfig.AppSettings.Settings["CobraSync_EnvirontmentClientId"].Value; } }
-        private static string WELDEVO_SYNC_CLIENT_SECRET { get { string vLocation = WELDEVO_LOCATION; System.Configuration.Configuration vConfig = ConfigurationManager.OpenExeConfiguration(vLocation); return vConfig.AppSettings.Settings["CobraSync_EnvirontmentClientToken"].Value; } }
+        private static string WELDEVO_SYNC_URL { get { return ConfigurationManager.OpenExeConfiguration(WELDEVO_LOCATION).AppSettings.Settings["CobraSync_EnvirontmentUrl"].Value; } }
+        private static string WELDEVO_PREFIX_URL { get { return ConfigurationManager.OpenExeConfiguration(WELDEVO_LOCATION).AppSettings.Settings["CobraSync_PrefixUrl"].Value; } }
+        private static string WELDEVO_SYNC_CLIENT_ID { get { return ConfigurationManager.OpenExeConfiguration(WELDEVO_LOCATION).AppSettings.Settings["CobraSync_EnvirontmentClientId"].Value; } }
+        private static string WELDEVO_SYNC_CLIENT_SECRET { get { return ConfigurationManager.OpenExeConfiguration(WELDEVO_LOCATION).AppSettings.Settings["CobraSync_EnvirontmentClientToken"].Value; } }
         #endregion
 
         private static string WELDEVO_SYNC_ACCESS_TOKEN = "/oauth/token";
@@ -208,9 +208,7 @@ namespace SoldeRex
                 new ApiParam { Name = "content-type", Value = "multipart/form-data" }
             };
 
-            ApiParam[] vApiParamBody = null;
-
-            vApiParamBody = new ApiParam[]
+            ApiParam[] vApiParamBody = new ApiParam[]
             {
                 new ApiParam { Name = "start", Value = start.ToString()}
             };
